@@ -215,7 +215,7 @@ namespace KitConverter.Services
                         throw new InvalidDataException("The downloaded file doesn't match the published checksum.");
                 }
                 // Notes are stored only after the file passed both checks.
-                SybeTor.Localizacao.Novidades.Guardar(info.Versao, info.Notas); // o que veio na atualização nova, pra mostrar depois da reabertura
+                FmKits.Localizacao.Novidades.Guardar(info.Versao, info.Notas); // o que veio na atualização nova, pra mostrar depois da reabertura
             }
             catch
             {

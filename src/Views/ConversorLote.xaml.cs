@@ -66,7 +66,7 @@ public partial class ConversorLote : UserControl {
     AssinaturaSite.IsChecked = Config.AssinaturaSite;
     // The static KitPes preference is set with the checkbox, so kits read later follow the saved
     // PNG choice.
-    KitPes.PreferirPng = UsarPng.IsChecked = Config.UsarPng;
+    UsarPng.IsChecked = KitPes.PreferirPng = Config.UsarPng;
     MapearFm.IsChecked = Config.MapearFm;
     ManterPastas.IsChecked = Config.ManterPastas;
     // Escape closes the enlarged image; Ampliar focuses this control so the key reaches the

@@ -1,0 +1,123 @@
+#!/usr/bin/env python3
+"""Writes the placeholder data files embedded from src/Recursos.
+
+The games' own tables, meshes and images can't be had, so each file is made here in its
+plainest working form: small, valid for the code that reads it, and laid out on one simple
+placeholder layout shared by every file:
+
+FM layout (1024 x 1024; the FM26 and FM27 placeholders share it, so the FM26 -> FM27 table is
+the identity on its parts). Parts as Fm27 numbers them:
+  1 sleeves   x 16..345 and 679..1008, y 0..330
+  2 torso     x 350..675, y 340..840 (holds (512, 800), from where Fm27 floods the torso)
+  7 collar    ring of radius 30..44 round (514.5, 596.5); inside it part 0 (the collar interior)
+  4 socks     x 4..236 and 790..1022, y 454..685
+  3 shorts    x 0..350 and 673..1023, y 850..1023
+  5, 6        6 x 6 blocks at (150, 332) and (150, 843); some sleeve and torso pixels are
+              flagged 128 (to complete)
+PES layout (2048 x 2048): each FM part is the PES rectangle given in MALHA, about 2x the FM
+size; the collar band that GolaModelo writes is x 672..1376, y 1877..1959.
+
+Run from the project root: python3 tools/placeholders.py
+"""
+import gzip, json, math, os, struct, zlib
+
+RECURSOS = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', 'src', 'Recursos')
+N = 1024
+ANEL = (514.5, 596.5, 30, 44)  # collar ring centre and inner and outer radius
+
+
+def gravar(nome, dados):
+    caminho = os.path.join(RECURSOS, nome)
+    os.makedirs(os.path.dirname(caminho), exist_ok=True)
+    with open(caminho, 'wb') as f:
+        f.write(dados)
+
+
+def gz(nome, dados):
+    gravar(nome, gzip.compress(dados, mtime=0))
+
+
+def png(nome, w, h, linhas, bits=8, cor=6):
+    """linhas: w*h pixels as bytes rows already packed (RGBA8 for cor 6, RGB16 big-endian for cor 2)."""
+    def bloco(tipo, d):
+        return struct.pack('>I', len(d)) + tipo + d + struct.pack('>I', zlib.crc32(tipo + d))
+    bruto = b''.join(b'\0' + l for l in linhas)
+    gravar(nome, b'\x89PNG\r\n\x1a\n' + bloco(b'IHDR', struct.pack('>IIBBBBB', w, h, bits, cor, 0, 0, 0))
+           + bloco(b'IDAT', zlib.compress(bruto, 9)) + bloco(b'IEND', b''))
+
+
+def parte_fm(x, y):
+    """Part of FM layout pixel (x, y), flag 128 included."""
+    cx, cy, r0, r1 = ANEL
+    r = math.hypot(x - cx, y - cy)
+    if r < r0:
+        return 0
+    if r < r1:
+        return 7
+    if 150 <= x < 156 and 332 <= y < 338:
+        return 5
+    if 150 <= x < 156 and 843 <= y < 849:
+        return 6
+    if 350 <= x <= 675 and 340 <= y <= 840:
+        return 2 | (128 if 400 <= x < 410 and 700 <= y < 710 else 0)
+    if (16 <= x <= 345 or 679 <= x <= 1008) and y <= 330:
+        return 1 | (128 if 100 <= x < 105 and 100 <= y < 105 else 0)
+    if (4 <= x <= 236 or 790 <= x <= 1022) and 454 <= y <= 685:
+        return 4
+    if (x <= 350 or x >= 673) and y >= 850:
+        return 3
+    return 0
+
+
+# PES -> FM mesh: name, FM26 target rectangle (x0, y0, x1, y1) and PES source rectangle.
+# sleeve_left is a 3 x 3 grid whose middle source point is pushed off the plain grid, so
+# Catmull-Rom sampling differs from the triangles' own.
+MALHA = [
+    ('torso_front_back_shoulders', (350, 340, 676, 841), (700, 100, 1352, 1102)),
+    ('sleeve_left', (16, 0, 346, 331), (40, 100, 700, 762)),
+    ('sleeve_right', (679, 0, 1009, 331), (1380, 100, 2040, 762)),
+    ('shorts_atlas_left', (0, 850, 351, 1024), (40, 1150, 742, 1498)),
+    ('shorts_atlas_right', (673, 850, 1024, 1024), (1306, 1150, 2008, 1498)),
+    ('sock_atlas_left', (4, 454, 237, 686), (4, 1560, 382, 2024)),
+    ('sock_atlas_right', (790, 454, 1023, 686), (1664, 1560, 2043, 2024)),
+]
+
+
+def malha():
+    regioes = []
+    for ordem, (nome, alvo, fonte) in enumerate(MALHA):
+        grade = nome == 'sleeve_left'
+        n = 3 if grade else 2
+        def pontos(r, torto):
+            return [[r[0] + (r[2] - r[0]) * i / (n - 1) + (40 if torto and i == j == 1 else 0),
+                     r[1] + (r[3] - r[1]) * j / (n - 1) + (30 if torto and i == j == 1 else 0)]
+                    for j in range(n) for i in range(n)]
+        tri = []
+        for j in range(n - 1):
+            for i in range(n - 1):
+                a = j * n + i
+                tri += [[a, a + 1, a + n], [a + 1, a + n + 1, a + n]]
+        reg = {'name': nome, 'z_order': ordem, 'source_points': pontos(fonte, grade),
+               'target_points': pontos(alvo, False), 'triangles': tri}
+        if grade:
+            reg.update(interpolation='catmull_rom', grid_columns=n)
+        regioes.append(reg)
+    doc = {'source_size': [2048, 2048], 'target_size': [1024, 1024], 'background_sample': [1024, 2030],
+           'regions': regioes}
+    gravar('malha_pes_fm26.json', json.dumps(doc, separators=(',', ':')).encode())
+
+
+def tabela_fm27():
+    """fm26_fm27_tabela.gz: 'FM2627', two ushorts N, N*N (x, y) sixteenths, N*N part bytes."""
+    q, p = bytearray(), bytearray()
+    for y in range(N):
+        for x in range(N):
+            parte = parte_fm(x, y)
+            p.append(parte)
+            q += struct.pack('<HH', 16 * x, 16 * y) if parte else b'\xff\xff\xff\xff'
+    gz('fm26_fm27_tabela.gz', b'FM2627' + struct.pack('<HH', N, N) + bytes(q) + bytes(p))
+
+
+if __name__ == '__main__':
+    malha()
+    tabela_fm27()
