@@ -118,6 +118,48 @@ def tabela_fm27():
     gz('fm26_fm27_tabela.gz', b'FM2627' + struct.pack('<HH', N, N) + bytes(q) + bytes(p))
 
 
+def mapa(nome, x0, y0, w, h, ponto):
+    """A map in Fm27.LerMapaFm24's format; ponto(x, y) gives the source point in 1024 units or None."""
+    q = bytearray()
+    for y in range(y0, y0 + h):
+        for x in range(x0, x0 + w):
+            f = ponto(x, y)
+            q += struct.pack('<HH', round(f[0] * 16), round(f[1] * 16)) if f else b'\xff\xff\xff\xff'
+    gz(nome, struct.pack('<HHHH', x0, y0, w, h) + bytes(q))
+
+
+def tabelas_fm27():
+    """The other files Fm27 reads: collar and side maps, PES edge bleed, torso edges, cuff lining."""
+    cx, cy, r0, r1 = ANEL
+    for e in (1, 2):
+        def gola(x, y):
+            # The ring goes round the PES collar band (1024 units: x 336..688, y 939..979).
+            u, v = (x + .5) / e - .5, (y + .5) / e - .5
+            r = math.hypot(u - cx, v - cy)
+            if not r0 <= r < r1:
+                return None
+            return 336 + (math.degrees(math.atan2(v - cy, u - cx)) % 360) * 352 / 360, 939 + (r - r0) * 40 / (r1 - r0)
+        mapa(f'gola_pes_001_fm27_{e}x.gz', 470 * e, 552 * e, 90 * e, 90 * e, gola)
+        # Side surface on the torso's left edge: from FM26, the point 2 px further in; from PES,
+        # the torso point of the mesh (PES coordinates halved).
+        mapa(f'curta_fm26_{e}x.gz', 352 * e, 360 * e, 20 * e, 460 * e,
+             lambda x, y: ((x + .5) / e - .5 + 2, (y + .5) / e - .5))
+        mapa(f'curta_pes_{e}x.gz', 352 * e, 360 * e, 20 * e, 460 * e,
+             lambda x, y: ((x + .5) / e - .5, (y + .5) / e - .5 - 290))
+    # PES pixels just outside the torso take the pixel just inside it.
+    sangria = b''.join(struct.pack('<HHHH', x, y, ox, y) for y in range(120, 1100, 40)
+                       for x, ox in ((698, 702), (1354, 1350)))
+    gz('sangria_pes_fm27.gz', sangria)
+    # Torso edges at 2048 scale: left and right edge per row, upper and lower band per column.
+    bordas = [700] * 2048 + [1351] * 2048 + [680] * 2048 + [1681] * 2048
+    gz('bordas_tronco_pes_fm27.gz', struct.pack('<8192H', *bordas))
+    # Cuff lining: scale, output x and y, source x and y in sixteenths, weight.
+    forro = b''.join(struct.pack('<BHHHHB', e, x * e, 326 * e, x * 16, 300 * 16, 128)
+                     for e in (1, 2) for x in range(20, 60, 4))
+    gz('forro_punhos_fm27.gz', forro)
+
+
 if __name__ == '__main__':
     malha()
     tabela_fm27()
+    tabelas_fm27()
