@@ -159,7 +159,41 @@ def tabelas_fm27():
     gz('forro_punhos_fm27.gz', forro)
 
 
+# === Conversor (collar models and signature strips) ===
+
+
+# === end Conversor ===
+
+
+# === FM24 (FM24 layout and its maps) ===
+
+
+# === end FM24 ===
+
+
+# === FM -> PES ===
+
+
+# === end FM -> PES ===
+
+
+# === EA FC 26 (FC layout and its maps) ===
+
+
+# === end EA FC 26 ===
+
+
+# === Clubs sample list ===
+
+
+# === end Clubs ===
+
+
 if __name__ == '__main__':
+    # Every function whose name starts with gerar_ writes its files, in file order.
     malha()
     tabela_fm27()
     tabelas_fm27()
+    for nome, f in list(globals().items()):
+        if nome.startswith('gerar_') and callable(f):
+            f()
