@@ -184,9 +184,77 @@ def tabelas_fm27():
 
 
 # === Clubs sample list ===
+def gerar_clubes():
+    """clubs-lite.json.gz: a made-up sample of the club list, "clubes" as id -> [name, country
+    index, league index]. The same name in two countries, a reserve side (10031) and a women's
+    (10021) and an under-20 side (10022) that Clubes keeps out of its index."""
+    doc = {
+        'paises': ['Portugal', 'Brazil', 'England', 'Spain'],
+        'ligas': ['Liga Portugal', 'Serie A', 'Premier League', 'LaLiga', 'Liga 3',
+                  'Brasileiro Feminino', 'Brasileiro Sub-20'],
+        'clubes': {
+            '1001': ['Atlético Central', 0, 0], '1002': ['Atlético Central', 1, 1],
+            '1003': ['Porto Azul', 0, 0], '10031': ['Porto Azul II', 0, 4],
+            '10021': ['Atlético Central Feminino', 1, 5], '10022': ['Atlético Central U20', 1, 6],
+            '1004': ['Vila Serena', 1, 1], '1005': ['Kingsbridge Rovers', 2, 2],
+            '1006': ['Real Aurora', 3, 3],
+        },
+    }
+    gz('clubs-lite.json.gz', json.dumps(doc, ensure_ascii=False, separators=(',', ':')).encode())
 
 
 # === end Clubs ===
+
+
+# === 3D meshes ===
+def gerar_malhas_3d():
+    """The OBJ pieces Visualizador3D loads: flat panels where each piece of a kit stands (Y up:
+    shirt above shorts above socks), each a front quad with normals and a back of two triangles
+    without them, UVs on the layout rectangle of the piece's texture (FM: MALHA's targets; PES:
+    MALHA's sources and the collar band)."""
+    fm = {n: (a, 1024) for n, a, _ in MALHA}
+    pes = {n: (f, 2048) for n, _, f in MALHA}
+    tronco = (-.3, .15, .3, .95, .12)
+    mangas = ((-.55, .6, -.3, .95, .08), (.3, .6, .55, .95, .08))
+    calcao = ((-.3, -.35, 0, .15, .1), (0, -.35, .3, .15, .1))
+    meias = ((-.25, -1, -.07, -.45, .05), (.07, -1, .25, -.45, .05))
+
+    def pecas(t):
+        return {'shirt': [(tronco, t['torso_front_back_shoulders']), (mangas[0], t['sleeve_left']),
+                          (mangas[1], t['sleeve_right'])],
+                'shorts': [(calcao[0], t['shorts_atlas_left']), (calcao[1], t['shorts_atlas_right'])],
+                'socks': [(meias[0], t['sock_atlas_left']), (meias[1], t['sock_atlas_right'])]}
+
+    def obj(paineis):
+        v, vt, f = [], [], []
+        for (x0, y0, x1, y1, z), ((u0, w0, u1, w1), n) in paineis:
+            a, t = len(v) + 1, len(vt) + 1
+            v += [(x, y, zz) for zz in (z, -z) for x, y in ((x0, y0), (x1, y0), (x1, y1), (x0, y1))]
+            vt += [(u0 / n, 1 - w1 / n), (u1 / n, 1 - w1 / n), (u1 / n, 1 - w0 / n), (u0 / n, 1 - w0 / n)]
+            f += ['f ' + ' '.join(f'{a + i}/{t + i}/1' for i in range(4)),
+                  f'f {a + 4}/{t} {a + 7}/{t + 3} {a + 6}/{t + 2}', f'f {a + 4}/{t} {a + 6}/{t + 2} {a + 5}/{t + 1}']
+        linhas = ['v %g %g %g' % p for p in v] + ['vt %.4f %.4f' % p for p in vt] + ['vn 0 0 1'] + f
+        return ('\n'.join(linhas) + '\n').encode()
+
+    f, p = pecas(fm), pecas(pes)
+    for pasta, nomes in (('3d', ('KitShortSleeveTop_Male_01_LOD0', 'KitShorts_Male_01_LOD0', 'KitSocks_Male_01_LOD0')),
+                         ('3d27', ('ShirtShortSleevesTopMeso_Male_01_LOD0', 'KitShortsMeso_Male_01_LOD0',
+                                   'KitSocksMeso_Male_01_LOD0')),
+                         ('3d24', ('shirt', 'shorts', 'socks'))):
+        for nome, paineis in zip(nomes, f.values()):
+            gravar(f'{pasta}/{nome}.obj', obj(paineis))
+    # PES: the shirt in three pieces (body, sleeves, collar band) and the shorts' waistband on the
+    # top strip of the shorts rectangle.
+    (s0, s1, s2, s3), _ = pes['shorts_atlas_left']
+    for nome, paineis in (('shirt_out', p['shirt'][:1]), ('sleeve_short_001', p['shirt'][1:]),
+                          ('collar_001', [((-.12, .95, .12, 1.02, .06), ((672, 1877, 1376, 1959), 2048))]),
+                          ('pants_001', p['shorts']),
+                          ('pants_out_sub', [((-.3, .1, .3, .15, .11), ((s0, s1, s2, s1 + 50), 2048))]),
+                          ('socks_middle', p['socks'])):
+        gravar(f'3dpes/{nome}.obj', obj(paineis))
+
+
+# === end 3D meshes ===
 
 
 if __name__ == '__main__':
