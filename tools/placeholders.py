@@ -245,7 +245,7 @@ def gerar_malhas_3d():
             gravar(f'{pasta}/{nome}.obj', obj(paineis))
     # PES: the shirt in three pieces (body, sleeves, collar band) and the shorts' waistband on the
     # top strip of the shorts rectangle.
-    (s0, s1, s2, s3), _ = pes['shorts_atlas_left']
+    (s0, s1, s2, _), _ = pes['shorts_atlas_left']
     for nome, paineis in (('shirt_out', p['shirt'][:1]), ('sleeve_short_001', p['shirt'][1:]),
                           ('collar_001', [((-.12, .95, .12, 1.02, .06), ((672, 1877, 1376, 1959), 2048))]),
                           ('pants_001', p['shorts']),

@@ -16,7 +16,7 @@ public class KitPesTests
     private static readonly ClubeFm Central = new("1002", "Atlético Central", "Brazil", "Serie A", 1);
 
     /// <summary>A file that holds only a PNG signature and an IHDR header of the given size.</summary>
-    private static void Png(string pasta, string nome, int w, int h)
+    private static void Png(string pasta, string nome, int w = 2048, int h = 2048)
     {
         var cab = new byte[24];
         new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 }.CopyTo(cab, 0);
@@ -49,9 +49,9 @@ public class KitPesTests
         using var t = new PastaTemp();
         var c = t.Caminho;
         Escrever(c, "P1/u0100p1.ftex", new byte[40]);
-        Png(c, "P1/u0100p1.png", 2048, 2048);
-        Png(c, "P1/preview.png", 2048, 2048);
-        Png(c, "p2/Central p2.png", 2048, 2048);
+        Png(c, "P1/u0100p1.png");
+        Png(c, "P1/preview.png");
+        Png(c, "p2/Central p2.png");
         Escrever(c, "p2/config.txt", "Name = Central\nCollar = 12 (polo)\n"u8.ToArray());
         Escrever(c, "p10/u0100p10.ftex", new byte[40]);
         Escrever(c, "g1/u0100g1.ftex", new byte[40]);
@@ -79,13 +79,9 @@ public class KitPesTests
     {
         using var t = new PastaTemp();
         var c = t.Caminho;
-        Png(c, "Central p2.png", 1024, 1024);
-        Png(c, "Central GK away.png", 2048, 2048);
-        Png(c, "Central reserva 2.png", 4096, 4096);
-        Png(c, "Central.png", 1024, 1024);
-        Png(c, "Central_3d.png", 1024, 1024);
-        Png(c, "largo p3.png", 2048, 1024);
-        Png(c, "pequeno p4.png", 512, 512);
+        foreach (var (nome, w, h) in new[] { ("Central p2", 1024, 1024), ("Central GK away", 2048, 2048), ("Central reserva 2", 4096, 4096),
+                     ("Central", 1024, 1024), ("Central_3d", 1024, 1024), ("largo p3", 2048, 1024), ("pequeno p4", 512, 512) })
+            Png(c, nome + ".png", w, h);
         Escrever(c, "falso p5.png", "not a png"u8.ToArray());
         Escrever(c, "config.txt", "Collar = 7"u8.ToArray());
         var kits = KitPes.Soltos(c);
@@ -103,12 +99,9 @@ public class KitPesTests
     {
         using var t = new PastaTemp();
         var c = t.Caminho;
-        Png(c, "1_primary/jersey_1_color.png", 2048, 2048);
-        Png(c, "3_third/jersey_3_color.png", 2048, 2048);
-        Png(c, "Goleiro/jersey_gk_color.png", 2048, 2048);
-        Png(c, "2_secondary/jersey_2_normal.png", 2048, 2048);
-        Png(c, "10_extra/jersey_10_color.png", 2048, 2048);
-        Png(c, "misc/jersey_9_color.png", 2048, 2048);
+        foreach (var nome in new[] { "1_primary/jersey_1_color", "3_third/jersey_3_color", "Goleiro/jersey_gk_color",
+                     "2_secondary/jersey_2_normal", "10_extra/jersey_10_color", "misc/jersey_9_color" })
+            Png(c, nome + ".png");
         ComPerfil("fc26-fm27", () =>
         {
             var kits = KitPes.DoClube(c);
