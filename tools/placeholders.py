@@ -160,6 +160,48 @@ def tabelas_fm27():
 
 
 # === Conversor (collar models and signature strips) ===
+GRADE_GOLA = (440, 520, 150, 150, 2)  # lattice X0, Y0, W, H, Ss in GolaModelo's source space
+
+
+def gerar_golas():
+    """golas/golas.txt and the one collar lattice 001.png that every model falls back to.
+
+    Each lattice cell is taken back through GolaModelo's affine step to the kit; round the
+    collar ring it is collar surface (class 65535) pointing into the PES collar band, the angle
+    folded at the front and back so the band never wraps, the radius from the band top down.
+    Inside the ring it is class 35000 (the inside colour); elsewhere nothing."""
+    x0, y0, w, h, ss = GRADE_GOLA
+    cx, cy, r0, r1 = ANEL
+    sx, sy = (560.7 - 468.0) / (555.0 - 474.0), (642.0 - 552.7) / (635.0 - 558.0)
+    linhas = []
+    for iy in range(h * ss):
+        linha = bytearray()
+        for ix in range(w * ss):
+            kx = 474.0 + (x0 + (ix + .5) / ss - 468.0) / sx
+            ky = 558.0 + (y0 + (iy + .5) / ss - 552.7) / sy
+            r = math.hypot(kx - cx, ky - cy)
+            if r < r0:
+                cel = (0, 0, 35000)
+            elif r < r1:
+                fi = (math.degrees(math.atan2(ky - cy, kx - cx)) - 90) % 360
+                u = 672 + 703 * min(fi, 360 - fi) / 180
+                v = 1877 + 81 * (r - r0) / (r1 - r0)
+                cel = (round(u * 16), round(v * 16), 65535)
+            else:
+                cel = (0, 0, 0)
+            linha += struct.pack('>3H', *cel)
+        linhas.append(bytes(linha))
+    png('golas/001.png', w * ss, h * ss, linhas, bits=16, cor=2)
+    gravar('golas/golas.txt', ('grade=%d,%d,%d,%d,%d\n1=1\n' % GRADE_GOLA).encode())
+
+
+def gerar_faixas():
+    """Blank (fully transparent) signature strips: default, its preview, the old one, and the
+    native FM27 strips at 1x and 2x."""
+    for nome, w, h in (('assinatura-280x56.png', 280, 56), ('assinatura-previa-200x40.png', 200, 40),
+                       ('assinatura-antiga-280x56.png', 280, 56), ('assinatura-234x47.png', 234, 47),
+                       ('assinatura-468x94.png', 468, 94)):
+        png(nome, w, h, [bytes(4 * w)] * h)
 
 
 # === end Conversor ===

@@ -207,6 +207,31 @@ public sealed class Mapeamento
             var o = Origem[jj * nc + ii];
             return (o[0], o[1]);
         }
+
+        /// <summary>
+        /// The source point at a fractional row and column of the grid: Catmull-Rom along the
+        /// four columns round the cell in each of the four rows round it, then down those rows.
+        /// Whole row and column give the grid point itself; outside the grid the last cell is
+        /// continued.
+        /// </summary>
+        public (double X, double Y) PontoNaGrade(double linha, double coluna)
+        {
+            int nc = Colunas, nl = Origem.Length / nc;
+            int jj = Math.Clamp((int)Math.Floor(linha), 0, nl - 2), ii = Math.Clamp((int)Math.Floor(coluna), 0, nc - 2);
+            double t = linha - jj, s = coluna - ii;
+            Span<double> xs = stackalloc double[4];
+            Span<double> ys = stackalloc double[4];
+            for (int k = 0; k < 4; k++)
+            {
+                var p0 = PontoGrade(jj + k - 1, ii - 1, nl, nc);
+                var p1 = PontoGrade(jj + k - 1, ii, nl, nc);
+                var p2 = PontoGrade(jj + k - 1, ii + 1, nl, nc);
+                var p3 = PontoGrade(jj + k - 1, ii + 2, nl, nc);
+                xs[k] = CatmullRom(p0.X, p1.X, p2.X, p3.X, s);
+                ys[k] = CatmullRom(p0.Y, p1.Y, p2.Y, p3.Y, s);
+            }
+            return (CatmullRom(xs[0], xs[1], xs[2], xs[3], t), CatmullRom(ys[0], ys[1], ys[2], ys[3], t));
+        }
     }
 
     /// <summary>
