@@ -74,7 +74,7 @@ public static class Conversor
     /// <summary>The smaller version of the default strip that the signature boxes show.</summary>
     public static Imagem FaixaPadraoPrevia => PadraoPrevia.Value;
 
-    /// <summary>The strip earlier versions wrote, which Fm27 also recognises.</summary>
+    /// <summary>The older default strip, which Fm27 recognises as a default strip too.</summary>
     public static readonly Lazy<Imagem> FaixaAntiga = new(() => Recurso("assinatura-antiga-280x56.png"));
 
     /// <summary>An embedded PNG image; a missing name throws FileNotFoundException.</summary>
