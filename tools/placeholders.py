@@ -178,6 +178,40 @@ def tabelas_fm27():
 
 
 # === EA FC 26 (FC layout and its maps) ===
+# FC layout. An FC kit folder holds one colour texture per garment, all named alike:
+# jersey_<id>_color.png, and beside it shorts_<id>_color.png and socks_<id>_color.png. Fc26 finds
+# the two by swapping the jersey's leading garment word: the plainest rule, which keeps the kit's
+# id and suffix and names each texture by its garment's plain English word, as the jersey's is.
+# In each texture (square, any size, in 1024 units) every MALHA part sits at its FM26 size, packed
+# from the top left (FC: each part's texture and top-left corner), so each map is a plain shift:
+#   jersey  torso (0, 0) 326 x 501, left sleeve (340, 0) and right sleeve (340, 340) 330 x 331
+#   shorts  left leg (0, 0) and right leg (0, 180), 351 x 174
+#   socks   left sock (0, 0) and right sock (240, 0), 233 x 232
+# Maps: <camisa|calcao|meiao>_fc26_fm26.gz onto the FM26 layout at 1x; camisa_fc26_pes.gz onto the
+# PES layout at half scale (MALHA's PES rectangles halved, which is the FM26 size again), which
+# Fc26.ParaPes doubles to 2048, each pixel a 2 x 2 block: a full-scale map would be four times the
+# size.
+FC = {'torso_front_back_shoulders': ('camisa', 0, 0), 'sleeve_left': ('camisa', 340, 0),
+      'sleeve_right': ('camisa', 340, 340), 'shorts_atlas_left': ('calcao', 0, 0),
+      'shorts_atlas_right': ('calcao', 0, 180), 'sock_atlas_left': ('meiao', 0, 0),
+      'sock_atlas_right': ('meiao', 240, 0)}
+
+
+def gerar_fc26():
+    def gerar(nome, textura, pes):
+        partes = [([c // 2 for c in fonte] if pes else alvo, FC[n][1:])
+                  for n, alvo, fonte in MALHA if FC[n][0] == textura]
+        x0, y0 = min(r[0] for r, _ in partes), min(r[1] for r, _ in partes)
+        x1, y1 = max(r[2] for r, _ in partes), max(r[3] for r, _ in partes)
+
+        def ponto(x, y):
+            for (a, b, c, d), (u, v) in partes:
+                if a <= x < c and b <= y < d:
+                    return u + x - a, v + y - b
+        mapa(nome, x0, y0, x1 - x0, y1 - y0, ponto)
+    for textura in ('camisa', 'calcao', 'meiao'):
+        gerar(f'{textura}_fc26_fm26.gz', textura, False)
+    gerar('camisa_fc26_pes.gz', 'camisa', True)
 
 
 # === end EA FC 26 ===
