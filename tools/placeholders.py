@@ -14,6 +14,9 @@ the identity on its parts). Parts as Fm27 numbers them:
   3 shorts    x 0..350 and 673..1023, y 850..1023
   5, 6        6 x 6 blocks at (150, 332) and (150, 843); some sleeve and torso pixels are
               flagged 128 (to complete)
+The FM27 table alone adds two part-2 side panels, x 237..280 and 743..786, y 411..721, read
+from the same FM26 points (background in the FM26 placeholder): Fm27's short cuff band rewrites
+part-2 pixels only in x 236..276 and 749..788, rows 409..723.
 PES layout (2048 x 2048): each FM part is the PES rectangle given in MALHA, about 2x the FM
 size; the collar band that GolaModelo writes is x 672..1376, y 1877..1959.
 
@@ -112,7 +115,7 @@ def tabela_fm27():
     q, p = bytearray(), bytearray()
     for y in range(N):
         for x in range(N):
-            parte = parte_fm(x, y)
+            parte = parte_fm(x, y) or (2 if 411 <= y <= 721 and (237 <= x <= 280 or 743 <= x <= 786) else 0)
             p.append(parte)
             q += struct.pack('<HH', 16 * x, 16 * y) if parte else b'\xff\xff\xff\xff'
     gz('fm26_fm27_tabela.gz', b'FM2627' + struct.pack('<HH', N, N) + bytes(q) + bytes(p))

@@ -416,6 +416,12 @@ public static partial class Fm27
     private static (ushort[] q, byte[] p) Ler(string nome)
     {
         using var s = Recursos.Abrir(nome) ?? throw new System.IO.FileNotFoundException(nome);
+        return Ler(s, nome);
+    }
+
+    /// <summary>Reads a table from its compressed stream; nome names it in the exception.</summary>
+    internal static (ushort[] q, byte[] p) Ler(System.IO.Stream s, string nome)
+    {
         using var gz = new GZipStream(s, CompressionMode.Decompress);
         using var r = new System.IO.BinaryReader(gz);
         if (new string(r.ReadChars(6)) != "FM2627" || r.ReadUInt16() != N || r.ReadUInt16() != N) throw new System.IO.InvalidDataException(nome);
