@@ -169,6 +169,67 @@ def tabelas_fm27():
 
 
 # === FM24 (FM24 layout and its maps) ===
+# FM24 layout (1024 x 1024): the FM layout with its torso moved and its socks reshaped.
+#   1 sleeves, 3 shorts and the signature area (x 372..652, y 0..130) as in the FM layout
+#   2 torso   x 620..945, y 340..840: the FM torso moved 270 px right, collar ring (7, round
+#             (784.5, 596.5)) and its interior (0) with it
+#   4 socks   strips x 190..389 and 398..597, y 423..691, where Fm27.AmostrarMeiaFm24 reads them
+# fm24_fm26.gz and fm26_fm24.gz move the torso and stretch each FM sock onto its strip, the rest
+# in place; each leaves a 10 x 10 torso block without a source (a hole to fill). partes_fm24.gz
+# and partes_fm26.gz hold the part byte of every pixel of each layout; gola_ and camisa_fm24_fm27
+# read the FM27 collar ring and torso from the moved FM24 ones.
+DX24 = 270
+MEIAS24 = ((4, 237, 190), (790, 1023, 398))  # FM sock columns x0..x1 (end excluded), FM24 strip x0
+ASSINATURA = (372, 652, 0, 130)
+
+
+def parte_fm24(x, y):
+    if 620 <= x <= 945 and 340 <= y <= 840:
+        return parte_fm(x - DX24, y) & 127
+    if 423 <= y <= 691 and any(c <= x < c + 200 for _, _, c in MEIAS24):
+        return 4
+    return parte_fm(x, y) & 127 if parte_fm(x, y) & 127 in (1, 3) else 0
+
+
+def na_assinatura(x, y):
+    return ASSINATURA[0] <= x < ASSINATURA[1] and ASSINATURA[2] <= y < ASSINATURA[3]
+
+
+def fm24_de_fm26(x, y):
+    """FM24 point read by FM26 pixel (x, y), or None."""
+    if 420 <= x < 430 and 450 <= y < 460:
+        return None
+    if 350 <= x <= 675 and 340 <= y <= 840:
+        return x + DX24, y
+    parte = parte_fm(x, y) & 127
+    for a, b, c in MEIAS24:
+        if parte == 4 and a <= x < b:
+            return c + (x - a + .5) * 200 / (b - a) - .5, 423 + (y - 454 + .5) * 269 / 232 - .5
+    return (x, y) if parte in (1, 3) or na_assinatura(x, y) else None
+
+
+def fm26_de_fm24(x, y):
+    """FM26 point read by FM24 pixel (x, y), or None."""
+    if 900 <= x < 910 and 700 <= y < 710:
+        return None
+    parte = parte_fm24(x, y)
+    if 620 <= x <= 945 and 340 <= y <= 840:
+        return x - DX24, y
+    for a, b, c in MEIAS24:
+        if parte == 4 and c <= x < c + 200:
+            return a + (x - c + .5) * (b - a) / 200 - .5, 454 + (y - 423 + .5) * 232 / 269 - .5
+    return (x, y) if parte in (1, 3) or na_assinatura(x, y) else None
+
+
+def gerar_fm24():
+    mapa('fm24_fm26.gz', 0, 0, N, N, fm24_de_fm26)
+    mapa('fm26_fm24.gz', 0, 0, N, N, fm26_de_fm24)
+    for nome, parte in (('partes_fm26.gz', lambda x, y: parte_fm(x, y) & 127), ('partes_fm24.gz', parte_fm24)):
+        gz(nome, bytes(parte(x, y) for y in range(N) for x in range(N)))
+    # FM27 torso and collar ring (parts 2 and 7 of the FM layout) from the moved FM24 ones.
+    for nome, peca, (x0, y0, w, h) in (('camisa_fm24_fm27.gz', 2, (350, 340, 326, 501)),
+                                       ('gola_fm24_fm27.gz', 7, (470, 552, 90, 90))):
+        mapa(nome, x0, y0, w, h, lambda x, y: (x + DX24, y) if parte_fm(x, y) & 127 == peca else None)
 
 
 # === end FM24 ===

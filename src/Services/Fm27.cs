@@ -1315,7 +1315,7 @@ public static partial class Fm27
     }
 
     // Preenche os buracos de cada peça com a textura vizinha (deslocada) ou a cor principal.
-    private static void Completar(Imagem kit, byte[] p)
+    internal static void Completar(Imagem kit, byte[] p)
     {
         // Part byte 0 is outside; flagged pixels and parts 5 and 6 are holes; everything else is
         // known.
@@ -1613,7 +1613,7 @@ public static partial class Fm27
         return new Cor((byte)(m.r / m.n), (byte)(m.g / m.n), (byte)(m.b / m.n), 255);
     }
 
-    private static void Sangrar(Imagem kit, byte[] p, int px)
+    internal static void Sangrar(Imagem kit, byte[] p, int px)
     {
         // Multi-source breadth-first search: the seeds are part pixels that touch background, and
         // each step copies a colour one pixel outward.
