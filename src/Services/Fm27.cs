@@ -416,6 +416,12 @@ public static partial class Fm27
     private static (ushort[] q, byte[] p) Ler(string nome)
     {
         using var s = Recursos.Abrir(nome) ?? throw new System.IO.FileNotFoundException(nome);
+        return Ler(s, nome);
+    }
+
+    /// <summary>Reads a table from its compressed stream; nome names it in the exception.</summary>
+    internal static (ushort[] q, byte[] p) Ler(System.IO.Stream s, string nome)
+    {
         using var gz = new GZipStream(s, CompressionMode.Decompress);
         using var r = new System.IO.BinaryReader(gz);
         if (new string(r.ReadChars(6)) != "FM2627" || r.ReadUInt16() != N || r.ReadUInt16() != N) throw new System.IO.InvalidDataException(nome);
@@ -1309,7 +1315,7 @@ public static partial class Fm27
     }
 
     // Preenche os buracos de cada peça com a textura vizinha (deslocada) ou a cor principal.
-    private static void Completar(Imagem kit, byte[] p)
+    internal static void Completar(Imagem kit, byte[] p)
     {
         // Part byte 0 is outside; flagged pixels and parts 5 and 6 are holes; everything else is
         // known.
@@ -1607,7 +1613,7 @@ public static partial class Fm27
         return new Cor((byte)(m.r / m.n), (byte)(m.g / m.n), (byte)(m.b / m.n), 255);
     }
 
-    private static void Sangrar(Imagem kit, byte[] p, int px)
+    internal static void Sangrar(Imagem kit, byte[] p, int px)
     {
         // Multi-source breadth-first search: the seeds are part pixels that touch background, and
         // each step copies a colour one pixel outward.
