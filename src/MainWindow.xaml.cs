@@ -234,10 +234,10 @@ namespace KitConverter
             try
             {
                 // The Progress instance is created on the UI thread, so its callback can set the
-                // controls directly. The value p is read as a percentage to match the bar's 0–100
+                // controls directly. p runs from 0 to 1, so it is scaled to the bar's 0–100
                 // range.
                 await AtualizacaoService.BaixarAsync(info,
-                    new Progress<double>(p => { ProgressoAtualizacao.Value = p; TextoAtualizacao.Text = Loc.T("upd.baixandoP", p); }));
+                    new Progress<double>(p => { ProgressoAtualizacao.Value = p * 100; TextoAtualizacao.Text = Loc.T("upd.baixandoP", p); }));
                 TextoAtualizacao.Text = Loc.T("upd.instalando");
                 AtualizacaoService.InstalarEReabrir();
                 // Shutdown runs only after InstalarEReabrir has returned without throwing.
