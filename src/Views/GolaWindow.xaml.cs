@@ -35,7 +35,16 @@ public partial class GolaWindow : Window
         Status.Text = Loc.T("ind.desenhandoGolas", 0, _golas.Count);
         try
         {
-            var r = await Task.Run(() => Conversor.Converter(Kits.AbrirTextura(arquivo), new OpcoesConversao { Gola = gola }));
+            // The kit is read as the single view reads it for the current profile.
+            var p = Perfis.Atual;
+            var r = await Task.Run(() =>
+            {
+                var kit = Kits.AbrirTextura(arquivo);
+                var op = new OpcoesConversao { Gola = gola };
+                return p.DeFm26 ? new ResultadoConversao(kit, default, default, kit, kit)
+                    : p.DeFc26 ? Fc26.Converter(kit, arquivo, op, false, false, true)
+                    : Conversor.Converter(kit, op);
+            });
             int feitas = 0;
             foreach (var lote in _golas.Chunk(12))
             {
