@@ -28,7 +28,7 @@ public sealed class Configuracao
     public bool MapearFm { get; set; } = true;
     public bool ManterPastas { get; set; }
 
-    private static Configuracao Ler()
+    internal static Configuracao Ler()
     {
         try
         {
