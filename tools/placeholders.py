@@ -136,12 +136,14 @@ def tabelas_fm27():
     cx, cy, r0, r1 = ANEL
     for e in (1, 2):
         def gola(x, y):
-            # The ring goes round the PES collar band (1024 units: x 336..688, y 939..979).
+            # The ring reads the PES collar band as the collar lattice does (gerar_golas): the
+            # angle folded at the front and back, the radius from the band top down.
             u, v = (x + .5) / e - .5, (y + .5) / e - .5
             r = math.hypot(u - cx, v - cy)
             if not r0 <= r < r1:
                 return None
-            return 336 + (math.degrees(math.atan2(v - cy, u - cx)) % 360) * 352 / 360, 939 + (r - r0) * 40 / (r1 - r0)
+            fi = (math.degrees(math.atan2(v - cy, u - cx)) - 90) % 360
+            return (672 + 703 * min(fi, 360 - fi) / 180) / 2, (1877 + 81 * (r - r0) / (r1 - r0)) / 2
         mapa(f'gola_pes_001_fm27_{e}x.gz', 470 * e, 552 * e, 90 * e, 90 * e, gola)
         # Side surface on the torso's left edge: from FM26, the point 2 px further in; from PES,
         # the torso point of the mesh (PES coordinates halved).

@@ -71,4 +71,14 @@ public class Fm24Tests
         Assert.Equal(Meia, fm24.Get(290, 550));
         Assert.Equal(Tronco, fm24.Get(904, 704));
     }
+
+    [Fact]
+    public void Fm27ParaFm24VoltaAoFm26AntesDeMoverOTronco()
+    {
+        // On the placeholder layouts an FM27 kit has the FM26 kit's parts, so it lands as one.
+        var fm24 = Final("fm27-fm24", KitFm26());
+
+        Assert.Equal(Tronco, fm24.Get(700, 400));
+        Assert.Equal(Meia, fm24.Get(290, 550));
+    }
 }
