@@ -30,13 +30,13 @@ public static class Fc26
     /// and socks textures beside it. The kit comes out at 1024, or enlarged to 2048 with
     /// <paramref name="emHd"/>; <paramref name="soCamisa"/> leaves the sibling textures out;
     /// <paramref name="restoNaCorDaCamisa"/> gives whatever no texture covers the shirt's main
-    /// colour. The result's PES texture is the jersey placed by ParaPes. No option of
-    /// <paramref name="op"/> applies: the signature area is left plain, so Fm27 copies no strip.
+    /// colour. The site signature of <paramref name="op"/> is written as the PES conversion writes
+    /// it. The result's PES texture is the jersey placed by ParaPes.
     /// </summary>
     public static ResultadoConversao Converter(Imagem camisa, string arquivo, OpcoesConversao op, bool emHd, bool soCamisa, bool restoNaCorDaCamisa)
     {
         var (calcao, meiao) = soCamisa ? (null, null) : AbrirIrmaos(arquivo);
-        return Converter(camisa, calcao, meiao, emHd, restoNaCorDaCamisa);
+        return Converter(camisa, calcao, meiao, op, emHd, restoNaCorDaCamisa);
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ public static class Fc26
     public static Imagem ConverterFm27(Imagem camisa, string arquivo, OpcoesConversao op, bool restoNaCorDaCamisa)
     {
         var (calcao, meiao) = AbrirIrmaos(arquivo);
-        return ConverterFm27(camisa, calcao, meiao, restoNaCorDaCamisa);
+        return ConverterFm27(camisa, calcao, meiao, op, restoNaCorDaCamisa);
     }
 
     /// <summary>
@@ -83,16 +83,16 @@ public static class Fc26
             if (kit.Px[i * 4 + 3] == 0) kit.Set(i % kit.Largura, i / kit.Largura, cor);
     }
 
-    internal static ResultadoConversao Converter(Imagem camisa, Imagem? calcao, Imagem? meiao, bool emHd, bool restoNaCorDaCamisa)
+    internal static ResultadoConversao Converter(Imagem camisa, Imagem? calcao, Imagem? meiao, OpcoesConversao op, bool emHd, bool restoNaCorDaCamisa)
     {
-        var kit = Fm26(camisa, calcao, meiao, restoNaCorDaCamisa);
+        var kit = Fm26(camisa, calcao, meiao, op, restoNaCorDaCamisa);
         if (emHd) kit = kit.Redimensionar(2048, 2048);
         // No collar model is applied, so the kit also stands for the kit without a collar.
         return new ResultadoConversao(kit, 0, false, kit, ParaPes(camisa));
     }
 
-    internal static Imagem ConverterFm27(Imagem camisa, Imagem? calcao, Imagem? meiao, bool restoNaCorDaCamisa)
-        => Fm27.DeFcViaFm26(Fm26(camisa, calcao, meiao, restoNaCorDaCamisa));
+    internal static Imagem ConverterFm27(Imagem camisa, Imagem? calcao, Imagem? meiao, OpcoesConversao op, bool restoNaCorDaCamisa)
+        => Fm27.DeFcViaFm26(Fm26(camisa, calcao, meiao, op, restoNaCorDaCamisa));
 
     /// <summary>
     /// The shorts and socks textures beside a jersey: its file name with the leading "jersey"
@@ -119,13 +119,15 @@ public static class Fc26
     }
 
     /// <summary>
-    /// The jersey painted on a transparent 1024 kit in the FM26 layout, then completed.
+    /// The jersey painted on a transparent 1024 kit in the FM26 layout, then completed, with the
+    /// site signature (op.ImagemAssinatura, else the default strip) when op.AssinaturaSite.
     /// </summary>
-    private static Imagem Fm26(Imagem camisa, Imagem? calcao, Imagem? meiao, bool restoNaCorDaCamisa)
+    private static Imagem Fm26(Imagem camisa, Imagem? calcao, Imagem? meiao, OpcoesConversao op, bool restoNaCorDaCamisa)
     {
         var kit = new Imagem(1024, 1024);
         Fm27.PintarMapaFm24(kit, camisa, CamisaFm26.Value);
         Completar(kit, calcao, meiao, restoNaCorDaCamisa);
+        if (op.AssinaturaSite) Conversor.EscreverAssinatura(kit, op.ImagemAssinatura ?? Conversor.FaixaPadrao);
         return kit;
     }
 
