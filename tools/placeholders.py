@@ -353,7 +353,7 @@ def gerar_malhas_3d():
     """The OBJ pieces Visualizador3D loads: flat panels where each piece of a kit stands (Y up:
     shirt above shorts above socks), each a front quad with normals and a back of two triangles
     without them, UVs on the layout rectangle of the piece's texture (FM: MALHA's targets; PES:
-    MALHA's sources and the collar band)."""
+    MALHA's sources and the collar band; FM24: its own torso and sock strips)."""
     fm = {n: (a, 1024) for n, a, _ in MALHA}
     pes = {n: (f, 2048) for n, _, f in MALHA}
     tronco = (-.3, .15, .3, .95, .12)
@@ -378,12 +378,17 @@ def gerar_malhas_3d():
         linhas = ['v %g %g %g' % p for p in v] + ['vt %.4f %.4f' % p for p in vt] + ['vn 0 0 1'] + f
         return ('\n'.join(linhas) + '\n').encode()
 
+    # FM24 moves the torso and puts the socks on their strips (the FM24 section's layout).
+    (t0, t1, t2, t3), _ = fm['torso_front_back_shoulders']
+    fm24 = dict(fm, torso_front_back_shoulders=((t0 + DX24, t1, t2 + DX24, t3), 1024),
+                sock_atlas_left=((MEIAS24[0][2], 423, MEIAS24[0][2] + 200, 692), 1024),
+                sock_atlas_right=((MEIAS24[1][2], 423, MEIAS24[1][2] + 200, 692), 1024))
     f, p = pecas(fm), pecas(pes)
-    for pasta, nomes in (('3d', ('KitShortSleeveTop_Male_01_LOD0', 'KitShorts_Male_01_LOD0', 'KitSocks_Male_01_LOD0')),
-                         ('3d27', ('ShirtShortSleevesTopMeso_Male_01_LOD0', 'KitShortsMeso_Male_01_LOD0',
-                                   'KitSocksMeso_Male_01_LOD0')),
-                         ('3d24', ('shirt', 'shorts', 'socks'))):
-        for nome, paineis in zip(nomes, f.values()):
+    for pasta, nomes, t in (('3d', ('KitShortSleeveTop_Male_01_LOD0', 'KitShorts_Male_01_LOD0', 'KitSocks_Male_01_LOD0'), f),
+                            ('3d27', ('ShirtShortSleevesTopMeso_Male_01_LOD0', 'KitShortsMeso_Male_01_LOD0',
+                                      'KitSocksMeso_Male_01_LOD0'), f),
+                            ('3d24', ('shirt', 'shorts', 'socks'), pecas(fm24))):
+        for nome, paineis in zip(nomes, t.values()):
             gravar(f'{pasta}/{nome}.obj', obj(paineis))
     # PES: the shirt in three pieces (body, sleeves, collar band) and the shorts' waistband on the
     # top strip of the shorts rectangle.
