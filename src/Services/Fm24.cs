@@ -5,8 +5,6 @@
  * layout's parts that the map leaves blank are holes, filled and bled by Fm27's own hole filling;
  * whatever is still blank then takes the kit's main colour.
  */
-using System.IO.Compression;
-
 namespace KitConverter.Services;
 
 public static class Fm24
@@ -20,8 +18,8 @@ public static class Fm24
     /// Part byte of every pixel of each layout, numbered as Fm27 numbers its parts (1 sleeves,
     /// 2 torso, 3 shorts, 4 socks, 7 collar; 0 outside).
     /// </summary>
-    private static readonly Lazy<byte[]> PartesFm26 = new(() => LerPartes("partes_fm26.gz"));
-    private static readonly Lazy<byte[]> PartesFm24 = new(() => LerPartes("partes_fm24.gz"));
+    private static readonly Lazy<byte[]> PartesFm26 = new(() => Fm27.LerGz("partes_fm26.gz"));
+    private static readonly Lazy<byte[]> PartesFm24 = new(() => Fm27.LerGz("partes_fm24.gz"));
 
     /// <summary>
     /// Moves an FM24 kit to the FM26 layout, 1024². With semCompletarMeiaCamisaGola the holes of
@@ -53,14 +51,5 @@ public static class Fm24
         for (int i = 0; i < p.Length; i++)
             if (kit.Px[i * 4 + 3] == 0) kit.Set(i % kit.Largura, i / kit.Largura, principal);
         return kit;
-    }
-
-    private static byte[] LerPartes(string nome)
-    {
-        using var s = Recursos.Abrir(nome) ?? throw new FileNotFoundException(nome);
-        using var gz = new GZipStream(s, CompressionMode.Decompress);
-        using var ms = new MemoryStream();
-        gz.CopyTo(ms);
-        return ms.ToArray();
     }
 }

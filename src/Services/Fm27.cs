@@ -112,14 +112,19 @@ public static partial class Fm27
         new(() => LerMapaFm24("gola_pes_001_fm27_2x.gz"));
 
     // Lista (destino, origem) de pixels do pes a copiar para sangrar as bordas.
-    private static readonly System.Lazy<byte[]> SangriaPes = new(() =>
+    private static readonly System.Lazy<byte[]> SangriaPes = new(() => LerGz("sangria_pes_fm27.gz"));
+
+    /// <summary>
+    /// The whole content of a gzip-compressed resource; a missing one throws FileNotFoundException.
+    /// </summary>
+    internal static byte[] LerGz(string nome)
     {
-        using var s = Recursos.Abrir("sangria_pes_fm27.gz") ?? throw new System.IO.FileNotFoundException("sangria_pes_fm27.gz");
+        using var s = Recursos.Abrir(nome) ?? throw new System.IO.FileNotFoundException(nome);
         using var gz = new GZipStream(s, CompressionMode.Decompress);
         using var ms = new System.IO.MemoryStream();
         gz.CopyTo(ms);
         return ms.ToArray();
-    });
+    }
 
     /// <summary>
     /// Four channels of 2048 values in 2048-scale coordinates. From their use in
