@@ -42,9 +42,12 @@ public static class FmParaPes
         var k = kit.Largura == 1024 && kit.Altura == 1024 ? kit : kit.Redimensionar(1024, 1024);
         if (fm27) return Fm27.CorDaGola(k);
         var anel = Conversor.Redonda.Value;
+        double maior = anel.RaioOut.Max();
         return Fm27.CorDaGola(k, i =>
         {
             double dx = i % 1024 - anel.Cx, dy = i / 1024 - anel.Cy, r = Math.Sqrt(dx * dx + dy * dy);
+            // Beyond the largest outer radius no angle is inside the ring.
+            if (r >= maior) return false;
             double raio = Conversor.Molde.Raio(anel.RaioOut, Math.Atan2(dy, dx) * 180 / Math.PI);
             return r < raio && r >= raio - LarguraDoAnel;
         });
