@@ -62,12 +62,13 @@ public sealed class Configuracao
 
     /// <summary>
     /// Reads the image first, so a file that can't be read throws and changes nothing; then keeps
-    /// its path and saves.
+    /// its path, turns the signature on and saves.
     /// </summary>
     public Imagem DefinirAssinatura(string arquivo)
     {
         var imagem = Imagem.Abrir(arquivo);
         AssinaturaArquivo = arquivo;
+        AssinaturaSite = true;
         Salvar();
         return imagem;
     }

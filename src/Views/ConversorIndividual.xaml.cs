@@ -789,7 +789,7 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
         // Offsets are given on a 1024-wide layout and scaled by the integer factor. A 2048-wide
         // final gives esc 2, so the crop is 560 pixels wide.
         int esc = _final.Largura / 1024;
-        int x0 = p.ParaFm27 ? 326 : 372, y0 = p.ParaFm27 ? 234 : 0;
+        int x0 = p.ParaFm27 ? Fm27.AssX : 372, y0 = p.ParaFm27 ? Fm27.AssY : 0;
         int lado = p.ParaFm27 ? 108 : 130;
         var nk = new Imagem(280 * esc, lado * esc);
         for (int y = 0; y < lado * esc; y++)
