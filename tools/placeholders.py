@@ -169,35 +169,40 @@ GRADE_GOLA = (440, 520, 150, 150, 2)  # lattice X0, Y0, W, H, Ss in GolaModelo's
 
 
 def gerar_golas():
-    """golas/golas.txt and the one collar lattice 001.png that every model falls back to.
+    """golas/golas.txt and two collar lattices: 001.png a round collar on the placeholder ring,
+    002.png a V-neck whose opening dips 14 pixels deeper towards the front.
 
-    Each lattice cell is taken back through GolaModelo's affine step to the kit; round the
-    collar ring it is collar surface (class 65535) pointing into the PES collar band, the angle
-    folded at the front and back so the band never wraps, the radius from the band top down.
-    Inside the ring it is class 35000 (the inside colour); elsewhere nothing."""
+    Each lattice cell is taken back through GolaModelo's affine step to the kit; between the
+    opening's radius d and d + 14 at the cell's angle it is collar surface (class 65535) pointing
+    into the PES collar band, the angle folded at the front and back so the band never wraps, the
+    radius from the band top down. Inside the opening it is class 35000 (the inside colour);
+    elsewhere nothing. The index puts models 1 and 3 on 001, 2, 4 and the polo model 5 on 002."""
     x0, y0, w, h, ss = GRADE_GOLA
     cx, cy, r0, r1 = ANEL
     sx, sy = (560.7 - 468.0) / (555.0 - 474.0), (642.0 - 552.7) / (635.0 - 558.0)
-    linhas = []
-    for iy in range(h * ss):
-        linha = bytearray()
-        for ix in range(w * ss):
-            kx = 474.0 + (x0 + (ix + .5) / ss - 468.0) / sx
-            ky = 558.0 + (y0 + (iy + .5) / ss - 552.7) / sy
-            r = math.hypot(kx - cx, ky - cy)
-            if r < r0:
-                cel = (0, 0, 35000)
-            elif r < r1:
+    for arquivo, v in (('001', 0), ('002', 14)):
+        linhas = []
+        for iy in range(h * ss):
+            linha = bytearray()
+            for ix in range(w * ss):
+                kx = 474.0 + (x0 + (ix + .5) / ss - 468.0) / sx
+                ky = 558.0 + (y0 + (iy + .5) / ss - 552.7) / sy
+                r = math.hypot(kx - cx, ky - cy)
                 fi = (math.degrees(math.atan2(ky - cy, kx - cx)) - 90) % 360
-                u = 672 + 703 * min(fi, 360 - fi) / 180
-                v = 1877 + 81 * (r - r0) / (r1 - r0)
-                cel = (round(u * 16), round(v * 16), 65535)
-            else:
-                cel = (0, 0, 0)
-            linha += struct.pack('>3H', *cel)
-        linhas.append(bytes(linha))
-    png('golas/001.png', w * ss, h * ss, linhas, bits=16, cor=2)
-    gravar('golas/golas.txt', ('grade=%d,%d,%d,%d,%d\n1=1\n' % GRADE_GOLA).encode())
+                fi = min(fi, 360 - fi)  # 0 at the front (down the kit), 180 at the back
+                d = r0 + v * max(0.0, 1 - fi / 35)
+                if r < d:
+                    cel = (0, 0, 35000)
+                elif r < d + r1 - r0:
+                    u = 672 + 703 * fi / 180
+                    t = 1877 + 81 * (r - d) / (r1 - r0)
+                    cel = (round(u * 16), round(t * 16), 65535)
+                else:
+                    cel = (0, 0, 0)
+                linha += struct.pack('>3H', *cel)
+            linhas.append(bytes(linha))
+        png(f'golas/{arquivo}.png', w * ss, h * ss, linhas, bits=16, cor=2)
+    gravar('golas/golas.txt', ('grade=%d,%d,%d,%d,%d\n1=1\n2=2\n3=1\n4=2\n5=2\n' % GRADE_GOLA).encode())
 
 
 def gerar_faixas():
