@@ -129,7 +129,7 @@ public static class Conversor
     }
 
     /// <summary>A copy of the PES texture whose collar band is one plain colour.</summary>
-    private static Imagem PintarFaixaDaGola(Imagem pes, Cor cor)
+    internal static Imagem PintarFaixaDaGola(Imagem pes, Cor cor)
     {
         var r = pes.Copia();
         for (int y = FaixaGolaY; y < FaixaGolaY + FaixaGolaA; y++)
@@ -139,7 +139,7 @@ public static class Conversor
     }
 
     /// <summary>The kit's main colour, read where Fm27 reads it.</summary>
-    private static Cor CorDoKit(Imagem kit) => CorPrincipal(kit, 10, 10, 330, 300);
+    internal static Cor CorDoKit(Imagem kit) => CorPrincipal(kit, 10, 10, 330, 300);
 
     /// <summary>
     /// A copy of the kit with collar model <paramref name="modelo"/> applied from the PES collar

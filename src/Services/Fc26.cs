@@ -3,8 +3,10 @@
  * alike: the jersey (jersey_*_color.png) and, beside it, shorts_*_color.png and socks_*_color.png.
  * Layout maps in Fm27's map format place each texture's parts in the FM26 layout, and the jersey's
  * in the PES layout; what no texture covers can take the shirt's main colour. The FM27 kit is the
- * FM26 one run through Fm27.DeFcViaFm26. The members that take the jersey's path only find the
- * sibling textures, load them and hand the images on.
+ * FM26 one run through Fm27.DeFcViaFm26. The PES texture a conversion hands on, which collar
+ * swaps and the FM27 step read, is that FM26 kit drawn back into the PES layout with its collar
+ * band painted in the kit's colour. The members that take the jersey's path only find the sibling
+ * textures, load them and hand the images on.
  */
 using System.Runtime.InteropServices;
 
@@ -31,7 +33,8 @@ public static class Fc26
     /// <paramref name="emHd"/>; <paramref name="soCamisa"/> leaves the sibling textures out;
     /// <paramref name="restoNaCorDaCamisa"/> gives whatever no texture covers the shirt's main
     /// colour. The site signature of <paramref name="op"/> is written as the PES conversion writes
-    /// it. The result's PES texture is the jersey placed by ParaPes.
+    /// it. The result's PES texture is the FM26 kit drawn into the PES layout, its collar band
+    /// painted in the kit's colour as Conversor paints an FC kit's.
     /// </summary>
     public static ResultadoConversao Converter(Imagem camisa, string arquivo, OpcoesConversao op, bool emHd, bool soCamisa, bool restoNaCorDaCamisa)
     {
@@ -86,9 +89,10 @@ public static class Fc26
     internal static ResultadoConversao Converter(Imagem camisa, Imagem? calcao, Imagem? meiao, OpcoesConversao op, bool emHd, bool restoNaCorDaCamisa)
     {
         var kit = Fm26(camisa, calcao, meiao, op, restoNaCorDaCamisa);
+        var pes = Conversor.PintarFaixaDaGola(FmParaPes.DesenharMalha(kit), Conversor.CorDoKit(kit));
         if (emHd) kit = kit.Redimensionar(2048, 2048);
         // No collar model is applied, so the kit also stands for the kit without a collar.
-        return new ResultadoConversao(kit, 0, false, kit, ParaPes(camisa));
+        return new ResultadoConversao(kit, 0, false, kit, pes);
     }
 
     internal static Imagem ConverterFm27(Imagem camisa, Imagem? calcao, Imagem? meiao, OpcoesConversao op, bool restoNaCorDaCamisa)

@@ -2,40 +2,15 @@
  * Kits opened through Kits.AbrirTextura from .ftex files written here: one file per texture
  * format the games ship (DXT1, DXT5, BC7), with stored and zlib chunks, and the files it refuses.
  */
-using System.IO.Compression;
 using KitConverter.Services;
 
 namespace KitConverter.Tests;
 
 public class FtexTests
 {
-    /// <summary>An .ftex file of one chunk holding dados, stored or zlib-compressed.</summary>
+    /// <summary>An .ftex file holding dados, stored or zlib-compressed.</summary>
     private static string Gravar(PastaTemp pasta, ushort formato, int w, int h, byte[] dados, bool zlib)
-    {
-        byte[] parte = dados;
-        if (zlib)
-        {
-            var m = new MemoryStream();
-            using (var z = new ZLibStream(m, CompressionLevel.Optimal)) z.Write(dados);
-            parte = m.ToArray();
-        }
-        // 80-byte header, then the 8-byte chunk table at 80, then the chunk.
-        var d = new byte[80 + 8 + parte.Length];
-        "FTEX"u8.CopyTo(d);
-        BitConverter.TryWriteBytes(d.AsSpan(8), formato);
-        BitConverter.TryWriteBytes(d.AsSpan(10), (ushort)w);
-        BitConverter.TryWriteBytes(d.AsSpan(12), (ushort)h);
-        BitConverter.TryWriteBytes(d.AsSpan(64), 80);
-        BitConverter.TryWriteBytes(d.AsSpan(68), dados.Length);
-        BitConverter.TryWriteBytes(d.AsSpan(78), (ushort)1);
-        BitConverter.TryWriteBytes(d.AsSpan(80), (ushort)parte.Length);
-        BitConverter.TryWriteBytes(d.AsSpan(82), (ushort)dados.Length);
-        BitConverter.TryWriteBytes(d.AsSpan(84), 8u);
-        parte.CopyTo(d, 88);
-        string arquivo = Path.Combine(pasta.Caminho, "kit.ftex");
-        File.WriteAllBytes(arquivo, d);
-        return arquivo;
-    }
+        => Uteis.Ftex(Path.Combine(pasta.Caminho, "kit.ftex"), formato, w, h, dados, zlib);
 
     [Fact]
     public void Dxt1GuardadoDaAsCoresDaPaletaNaOrdemCerta()
