@@ -416,9 +416,10 @@ public sealed class LinhaClube : INotifyPropertyChanged
     /// <summary>O clube do jogo escolhido para esta linha.</summary>
     public Services.ClubeFm? Clube
     {
-        // Changing the club alters the label text and readiness as well, so both are announced.
+        // Changing the club alters the label text, readiness and status colour as well, so all are
+        // announced.
         get => _clube;
-        set { _clube = value; Avisar(); Avisar(nameof(ClubeTexto)); Avisar(nameof(Pronto)); }
+        set { _clube = value; Avisar(); Avisar(nameof(ClubeTexto)); Avisar(nameof(Pronto)); Avisar(nameof(CorStatus)); }
     }
     public List<GolaKit> GolasSemConfig { get; private set; } = [];
     public string ClubeTexto => Clube is null ? FmKits.Localizacao.Loc.T("lote.escolherClube") : Clube.Nome + "  (" + Clube.Id + ")";

@@ -102,7 +102,7 @@ namespace KitConverter.Services
         private static bool AssinaturaValida(InfoAtualizacao info)
         {
             byte[] assinatura;
-            try { assinatura = Convert.FromBase64String(info.Assinatura.Trim()); }
+            try { assinatura = Convert.FromBase64String((info.Assinatura ?? "").Trim()); }
             catch (FormatException) { return false; }
             // Only name, version and hash are signed, e.g. KitConverterAll|1.5.0|<64 hex>; since
             // ValidarManifesto lowercases the hash first, the signer must sign the lowercase form.
@@ -130,7 +130,7 @@ namespace KitConverter.Services
         {
             // This rewrites info itself, so the hash signed in AssinaturaValida and compared in
             // BaixarAsync is the trimmed lowercase form.
-            info.Sha256 = info.Sha256.Trim().ToLowerInvariant();
+            info.Sha256 = (info.Sha256 ?? "").Trim().ToLowerInvariant();
             if (!ShaRegex.IsMatch(info.Sha256)) return "invalid sha256";
             // The prefix check is ordinal on the raw string, so the URL must begin with the exact
             // base text.

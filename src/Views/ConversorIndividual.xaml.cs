@@ -46,6 +46,8 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
     /// discards its result, and collar thumbnail rendering for that run stops at its next batch.
     /// </summary>
     private int _versao;
+    /// <summary>Incremented by each kit open, so only the newest load fills the fields.</summary>
+    private int _aberturas;
     /// <summary>
     /// Filled once in the constructor, one entry per model, and bound to ListaGolas. Selecionada
     /// drives the border trigger in the popup template, and Imagem holds the thumbnail.
@@ -277,8 +279,10 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
         try
         {
             // Fields are assigned only after the load succeeds, so a failed open leaves the
-            // previous kit and its previews in place.
+            // previous kit and its previews in place; a load overtaken by a newer open stops.
+            int abertura = ++_aberturas;
             Imagem pes = await Task.Run(() => Kits.AbrirTextura(caminho));
+            if (abertura != _aberturas) return;
             _pes = pes;
             _arquivo = caminho;
             // A new kit drops any manual collar colour and leaves colour-pick mode.
@@ -297,6 +301,7 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
                 for (int i = 3; i < r.Px.Length; i += 4) r.Px[i] = 255;
                 return r.ParaBitmap();
             });
+            if (abertura != _aberturas) return;
             img.Source = prev;
             Vazio.Visibility = Visibility.Collapsed;
             NomeArquivo.Text = Path.GetFileName(caminho);
@@ -429,6 +434,8 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
         AtualizarCorGola();
         Atualizar3D();
         MostrarNoKit();
+        // A model picked while this run was going is swapped in now, as DefinirGola would have.
+        if (!p.DeFm26 && op.Gola != _gola) DefinirGola(_gola);
         Ocupado.Visibility = Visibility.Collapsed;
         BotaoSalvar.IsEnabled = BotaoSalvarComo.IsEnabled = Botao3D.IsEnabled = true;
         // o 3D abre sozinho após a conversão, a não ser que a pessoa o tenha fechado
@@ -848,8 +855,16 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
     private void AbrirSaida_Click(object sender, RoutedEventArgs e)
     {
         // Creates the folder first so the shell always has a folder to open. This does nothing if
-        // it already exists.
-        Directory.CreateDirectory(Config.Saida);
+        // it already exists. A folder that cannot be created is reported instead.
+        try
+        {
+            Directory.CreateDirectory(Config.Saida);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+        {
+            CaixaWindow.Aviso(Dono, FmKits.Localizacao.Loc.T("lote.erroSaida"), ex.Message);
+            return;
+        }
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Config.Saida) { UseShellExecute = true });
     }
 
@@ -915,7 +930,12 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
     private void SalvarComo_Click(object sender, RoutedEventArgs e)
     {
         if (_resultado == null) return;
-        Directory.CreateDirectory(Config.Saida);
+        // An output folder that cannot be created only loses its place as the dialog's start.
+        try { Directory.CreateDirectory(Config.Saida); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+        {
+            LogService.Registrar($"Could not create {Config.Saida}: {ex}");
+        }
         var d = new SaveFileDialog
         {
             Title = Perfis.Atual.ParaPes ? "Save PES 2021 kit" : "Save FM kit",

@@ -260,7 +260,12 @@ public partial class ConversorLote : UserControl {
 
   private void AbrirSaida_Click(object sender, RoutedEventArgs e) {
     // Created first so the shell has a folder to open even before any conversion.
-    Directory.CreateDirectory(Config.Saida);
+    try {
+      Directory.CreateDirectory(Config.Saida);
+    } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException) {
+      CaixaWindow.Aviso(Dono!, L.T("lote.erroSaida"), ex.Message);
+      return;
+    }
     Process.Start(new ProcessStartInfo(Config.Saida) { UseShellExecute = true });
   }
 
@@ -697,9 +702,15 @@ public partial class ConversorLote : UserControl {
       CaixaWindow.Aviso(Dono!, L.T("lote.duplicadoTitulo"), L.T("lote.duplicadoTexto") + "\n\n" + string.Join("\n", duplicados.Take(8)));
       return;
     }
+    // An output folder that cannot be created is reported before the run starts.
+    try {
+      Directory.CreateDirectory(Config.Saida);
+    } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException) {
+      CaixaWindow.Aviso(Dono!, L.T("lote.erroSaida"), ex.Message);
+      return;
+    }
     _convertendo = true;
     BotaoConverter.IsEnabled = false;
-    Directory.CreateDirectory(Config.Saida);
     var op = new OpcoesConversao {
       AssinaturaSite = AssinaturaSite.IsChecked == true,
       ImagemAssinatura = Config.ImagemAssinatura(),
@@ -722,9 +733,10 @@ public partial class ConversorLote : UserControl {
       var pulados = 0;
       foreach (var kit in linha.Kits) {
         var destino = Destino(linha, kit);
-        Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
         _status($"{linha.NomePasta} {kit.Codigo} → {Path.GetFileName(destino)}");
         try {
+          // A folder that cannot be created fails this kit alone.
+          Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
           // An existing file is skipped but still previewed, so previews include skipped kits.
           if (!sobrescrever && File.Exists(destino)) {
             pulados++;

@@ -139,6 +139,8 @@ public sealed class Visualizador3D : Border
             // back.
             if ((e.GetPosition(this) - _inicio).Length < 4) Clicado?.Invoke(); // foi clique, não arraste
         };
+        // Capture lost before the button comes up (e.g. the window is deactivated) ends the drag.
+        LostMouseCapture += (_, _) => _arraste = null;
         MouseMove += (_, e) =>
         {
             if (_arraste is not { } anterior) return;
