@@ -122,7 +122,7 @@ def tabela_fm27():
 
 
 def mapa(nome, x0, y0, w, h, ponto):
-    """A map in Fm27.LerMapaFm24's format; ponto(x, y) gives the source point in 1024 units or None."""
+    """A map in Fm27.LerMapa's format; ponto(x, y) gives the source point in 1024 units or None."""
     q = bytearray()
     for y in range(y0, y0 + h):
         for x in range(x0, x0 + w):

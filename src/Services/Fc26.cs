@@ -18,14 +18,14 @@ public static class Fc26
     /// Maps from the jersey, shorts and socks textures onto the FM26 layout at 1024, loaded on
     /// first use.
     /// </summary>
-    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> CamisaFm26 = new(() => Fm27.LerMapaFm24("camisa_fc26_fm26.gz"));
-    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> CalcaoFm26 = new(() => Fm27.LerMapaFm24("calcao_fc26_fm26.gz"));
-    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> MeiaoFm26 = new(() => Fm27.LerMapaFm24("meiao_fc26_fm26.gz"));
+    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> CamisaFm26 = new(() => Fm27.LerMapa("camisa_fc26_fm26.gz"));
+    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> CalcaoFm26 = new(() => Fm27.LerMapa("calcao_fc26_fm26.gz"));
+    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> MeiaoFm26 = new(() => Fm27.LerMapa("meiao_fc26_fm26.gz"));
 
     /// <summary>
     /// Map from the jersey onto the PES layout at half its 2048 size; ParaPes doubles the result.
     /// </summary>
-    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> CamisaPes = new(() => Fm27.LerMapaFm24("camisa_fc26_pes.gz"));
+    private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> CamisaPes = new(() => Fm27.LerMapa("camisa_fc26_pes.gz"));
 
     /// <summary>
     /// The FC kit in the FM26 layout, from the jersey at <paramref name="arquivo"/> and the shorts
@@ -59,7 +59,7 @@ public static class Fc26
     public static Imagem ParaPes(Imagem camisa)
     {
         var meia = new Imagem(1024, 1024);
-        Fm27.PintarMapaFm24(meia, camisa, CamisaPes.Value);
+        Fm27.PintarMapa(meia, camisa, CamisaPes.Value);
         // Each half-scale pixel becomes a 2×2 block, so the parts keep sharp edges instead of
         // blending into the transparent pixels around them.
         var pes = new Imagem(2048, 2048);
@@ -129,7 +129,7 @@ public static class Fc26
     private static Imagem Fm26(Imagem camisa, Imagem? calcao, Imagem? meiao, OpcoesConversao op, bool restoNaCorDaCamisa)
     {
         var kit = new Imagem(1024, 1024);
-        Fm27.PintarMapaFm24(kit, camisa, CamisaFm26.Value);
+        Fm27.PintarMapa(kit, camisa, CamisaFm26.Value);
         Completar(kit, calcao, meiao, restoNaCorDaCamisa);
         if (op.AssinaturaSite) Conversor.EscreverAssinatura(kit, op.ImagemAssinatura ?? Conversor.FaixaPadrao);
         return kit;
@@ -144,6 +144,6 @@ public static class Fc26
         var livre = (ushort[])q.Clone();
         for (int i = 0; i < q.Length; i += 2)
             if (kit.Get(x0 + i / 2 % w, y0 + i / 2 / w).A != 0) livre[i] = 0xFFFF;
-        Fm27.PintarMapaFm24(kit, origem, (x0, y0, w, livre));
+        Fm27.PintarMapa(kit, origem, (x0, y0, w, livre));
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Converts between the FM24 and FM26 layouts. Each direction is a layout map in the format
- * Fm27.LerMapaFm24 reads (for each output pixel, the source point in sixteenths of a 1024 grid),
- * painted with Fm27.PintarMapaFm24 onto a blank image of the map's size. Pixels of the output
+ * Fm27.LerMapa reads (for each output pixel, the source point in sixteenths of a 1024 grid),
+ * painted with Fm27.PintarMapa onto a blank image of the map's size. Pixels of the output
  * layout's parts that the map leaves blank are holes, filled and bled by Fm27's own hole filling;
  * whatever is still blank then takes the kit's main colour.
  */
@@ -10,9 +10,9 @@ namespace KitConverter.Services;
 public static class Fm24
 {
     private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> MapaParaFm26 =
-        new(() => Fm27.LerMapaFm24("fm24_fm26.gz"));
+        new(() => Fm27.LerMapa("fm24_fm26.gz"));
     private static readonly Lazy<(int x0, int y0, int w, ushort[] q)> MapaDeFm26 =
-        new(() => Fm27.LerMapaFm24("fm26_fm24.gz"));
+        new(() => Fm27.LerMapa("fm26_fm24.gz"));
 
     /// <summary>
     /// Part byte of every pixel of each layout, numbered as Fm27 numbers its parts (1 sleeves,
@@ -35,7 +35,7 @@ public static class Fm24
     private static Imagem Desenhar(Imagem origem, (int x0, int y0, int w, ushort[] q) mapa, byte[] partes, byte[] semCompletar)
     {
         var kit = new Imagem(mapa.x0 + mapa.w, mapa.y0 + mapa.q.Length / 2 / mapa.w);
-        Fm27.PintarMapaFm24(kit, origem, mapa);
+        Fm27.PintarMapa(kit, origem, mapa);
         // As in Fm27.AcabarDireto: painted pixels keep their part, blank pixels of parts other
         // than 0, 5 and 6 are flagged (128) as holes, unless their part is left out, which makes
         // them outside.

@@ -107,9 +107,9 @@ public static partial class Fm27
     /// Converter picks one of them by output width.
     /// </summary>
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> GolaPes =
-        new(() => LerMapaFm24("gola_pes_001_fm27_1x.gz"));
+        new(() => LerMapa("gola_pes_001_fm27_1x.gz"));
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> GolaPesHd =
-        new(() => LerMapaFm24("gola_pes_001_fm27_2x.gz"));
+        new(() => LerMapa("gola_pes_001_fm27_2x.gz"));
 
     // Lista (destino, origem) de pixels do pes a copiar para sangrar as bordas.
     private static readonly System.Lazy<byte[]> SangriaPes = new(() => LerGz("sangria_pes_fm27.gz"));
@@ -148,22 +148,22 @@ public static partial class Fm27
     /// AplicarSuperficieCurta chooses one by input type and output scale.
     /// </summary>
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> CurtaPesHd =
-        new(() => LerMapaFm24("curta_pes_2x.gz"));
+        new(() => LerMapa("curta_pes_2x.gz"));
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> CurtaPes =
-        new(() => LerMapaFm24("curta_pes_1x.gz"));
+        new(() => LerMapa("curta_pes_1x.gz"));
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> CurtaFm26 =
-        new(() => LerMapaFm24("curta_fm26_1x.gz"));
+        new(() => LerMapa("curta_fm26_1x.gz"));
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> CurtaFm26Hd =
-        new(() => LerMapaFm24("curta_fm26_2x.gz"));
+        new(() => LerMapa("curta_fm26_2x.gz"));
 
     /// <summary>
     /// Collar and shirt maps read from the fm24 image; the private Converter paints them only on
     /// the DeFm24 path.
     /// </summary>
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> GolaFm24 =
-        new(() => LerMapaFm24("gola_fm24_fm27.gz"));
+        new(() => LerMapa("gola_fm24_fm27.gz"));
     private static readonly System.Lazy<(int x0, int y0, int w, ushort[] q)> CamisaFm24 =
-        new(() => LerMapaFm24("camisa_fm24_fm27.gz"));
+        new(() => LerMapa("camisa_fm24_fm27.gz"));
 
     /// <summary>
     /// Each record holds a scale byte, a destination x and y in output pixels at that scale, a
@@ -268,11 +268,11 @@ public static partial class Fm27
                 if ((p[y * N + x] & 127) != Gola) continue;
                 // The outer loop ends once the pixel is marked, and the break leaves only the
                 // inner loop; the box margins keep x ± 2 and y ± 2 inside the grid.
-                for (int i = -2; i <= 2 && !borda[y * N + x]; i++)
+                for (int dy = -2; dy <= 2 && !borda[y * N + x]; dy++)
                 {
-                    for (int o = -2; o <= 2; o++)
+                    for (int dx = -2; dx <= 2; dx++)
                     {
-                        if (!d[(y + i) * N + x + o]) continue;
+                        if (!d[(y + dy) * N + x + dx]) continue;
                         borda[y * N + x] = true;
                         break;
                     }
@@ -458,18 +458,18 @@ public static partial class Fm27
         using var r = new System.IO.BinaryReader(s);
 
         // Deslocamentos (x, y) numa grade 24x17 por lado.
-        var forms = new short[2, 24, 17, 2];
-        for (int una = 0; una < 2; una++)
+        var deslocamentos = new short[2, 24, 17, 2];
+        for (int lado = 0; lado < 2; lado++)
             for (int iv = 0; iv < 24; iv++)
                 for (int iu = 0; iu < 17; iu++)
-                    for (int k = 0; k < 2; k++) forms[una, iv, iu, k] = r.ReadInt16();
+                    for (int k = 0; k < 2; k++) deslocamentos[lado, iv, iu, k] = r.ReadInt16();
 
         // Two sock rectangles, x 4..236 and 790..1022, rows 454..685. Only pixels whose whole part
         // byte is 4 are changed, so pixels carrying the Completa bit are skipped, and so are
         // pixels without a source.
-        for (int canal = 0; canal < 2; canal++)
+        for (int lado = 0; lado < 2; lado++)
         {
-            int x0 = canal == 0 ? 4 : 790;
+            int x0 = lado == 0 ? 4 : 790;
             for (int y = 454; y <= 685; y++)
             {
                 for (int x = x0; x <= x0 + 232; x++)
@@ -484,13 +484,13 @@ public static partial class Fm27
                     double du = u - iu, dv = v - iv;
                     for (int k = 0; k < 2; k++)
                     {
-                        double a = (1 - du) * forms[canal, iv, iu, k] + du * forms[canal, iv, iu + 1, k];
-                        double b = (1 - du) * forms[canal, iv + 1, iu, k] + du * forms[canal, iv + 1, iu + 1, k];
+                        double a = (1 - du) * deslocamentos[lado, iv, iu, k] + du * deslocamentos[lado, iv, iu + 1, k];
+                        double b = (1 - du) * deslocamentos[lado, iv + 1, iu, k] + du * deslocamentos[lado, iv + 1, iu + 1, k];
                         // Offsets are relative to the identity in sixteenths: at x 100 with an
-                        // offset of 24, the value is 1624, read back as 101.5; the clamp keeps it
+                        // offset of 24, the valor is 1624, read back as 101.5; the clamp keeps it
                         // at most 1023 × 16.
-                        double value = 16.0 * (k == 0 ? x : y) + (1 - dv) * a + dv * b;
-                        q[2 * i + k] = (ushort)System.Math.Round(System.Math.Clamp(value, 0, 16368.0));
+                        double valor = 16.0 * (k == 0 ? x : y) + (1 - dv) * a + dv * b;
+                        q[2 * i + k] = (ushort)System.Math.Round(System.Math.Clamp(valor, 0, 16368.0));
                     }
                 }
             }
@@ -514,13 +514,13 @@ public static partial class Fm27
                 // channel (2i + 1) is rewritten.
                 int i = y * N + x, j = y * N + 331 - x;
                 if ((tabela.p[i] & 127) != 3 || (tabela.p[j] & 127) != 3) continue;
-                int x23 = tabela.q[2 * i + 1], x27 = tabela.q[2 * j + 1];
-                if (x23 == SemOrigem || x27 == SemOrigem) continue;
+                int yAqui = tabela.q[2 * i + 1], yEspelho = tabela.q[2 * j + 1];
+                if (yAqui == SemOrigem || yEspelho == SemOrigem) continue;
                 // The blend ramps in over x 298..314 and rows 978..990, and the two ramps
                 // multiply: x 306 at row 984 gives 0.5 × 0.5 = 0.25.
-                double caixa = System.Math.Clamp((x - 298) / 16.0, 0, 1) *
+                double peso = System.Math.Clamp((x - 298) / 16.0, 0, 1) *
                                System.Math.Clamp((y - 978) / 12.0, 0, 1);
-                q[2 * i + 1] = (ushort)System.Math.Round(x23 + caixa * (x27 - x23));
+                q[2 * i + 1] = (ushort)System.Math.Round(yAqui + peso * (yEspelho - yAqui));
             }
         }
         return q;
@@ -547,7 +547,7 @@ public static partial class Fm27
         // picked by output width.
         if (pes is { ModeloGolaPes: 1 })
         {
-            PintarMapaFm24(img, pes.Pes, img.Largura == 2048 ? GolaPesHd.Value : GolaPes.Value);
+            PintarMapa(img, pes.Pes, img.Largura == 2048 ? GolaPesHd.Value : GolaPes.Value);
         }
 
         return img;
@@ -618,7 +618,7 @@ public static partial class Fm27
                 double ty = ry + (cima ? 1 : -1) * Math.Max(0, 48 - dFaixa);
                 // The 2048 point is turned into table coordinates, (t + 0.5)/2 − 0.5, and must
                 // resolve in part 2 and then through the pes reading.
-                if (!Origem2x(q, p, (tx + .5) / 2 - .5, (ty + .5) / 2 - .5, 2, out double ox, out double oy) ||
+                if (!OrigemBilinear(q, p, (tx + .5) / 2 - .5, (ty + .5) / 2 - .5, 2, out double ox, out double oy) ||
                     !origem.Ler(ox, oy, 1, 0, 0, 1, 2, out _, out double fx, out double fy, out _)) continue;
                 // Near an edge, the pes coordinate is pulled toward a fixed centre in proportion
                 // to the distance, which mirrors the inward push.
@@ -654,7 +654,7 @@ public static partial class Fm27
         var origemSetor = pes?.Pes ?? fm26;
         for (int i = 0; i < m.q.Length; i += 2)
         {
-            if (m.q[i] == 0xFFFF) continue;
+            if (m.q[i] == SemOrigem) continue;
             int x = m.x0 + (i / 2) % m.w, y = m.y0 + (i / 2) / m.w;
             double u = (x + .5) / e - .5, v = (y + .5) / e - .5;
             // The weight is zero within 139 table pixels of column 513.5 and reaches 1 at 188; u =
@@ -668,11 +668,11 @@ public static partial class Fm27
             // In the blend zone the map reading is pulled toward the ordinary table reading.
             if (peso < 1)
             {
-                if (!Origem2x(q, p0, u, v, 2, out double ox, out double oy)) continue;
+                if (!OrigemBilinear(q, p0, u, v, 2, out double ox, out double oy)) continue;
                 double rx = (ox + .5) * origemSetor.Largura / 1024 - .5, ry = (oy + .5) * origemSetor.Altura / 1024 - .5;
                 // && binds tighter than ||: a pixel is skipped when the pes reading fails or when
                 // the two readings differ by more than 110 scaled pixels.
-                if (origem != null && !origem.Ler(ox, oy, 1, 0, 0, 1, 2, out _, out rx, out ry, out int peca) ||
+                if (origem != null && !origem.Ler(ox, oy, 1, 0, 0, 1, 2, out _, out rx, out ry, out _) ||
                     Math.Abs(fx - rx) + Math.Abs(fy - ry) > 110 * origemSetor.Largura / N) continue;
                 fx = rx + (fx - rx) * peso;
                 fy = ry + (fy - ry) * peso;
@@ -695,9 +695,9 @@ public static partial class Fm27
             double v = Math.Clamp((548 - ry) / 44, 0, 1);
             w *= v * v * (3 - 2 * v);
             double ax = ay - e * w;
-            for (int canal = 0; canal < 2; canal++)
+            for (int lado = 0; lado < 2; lado++)
             {
-                int x0 = canal == 0 ? 4 : 790;
+                int x0 = lado == 0 ? 4 : 790;
                 for (int x = x0 * e; x < (x0 == 4 ? 236 : 1022) * e; x++)
                     kit.Set(x, ay, Amostrar.Bilinear(kit, x, ax));
             }
@@ -706,71 +706,71 @@ public static partial class Fm27
 
     private static void AjustarFaixasDosPunhos(Imagem kit, Imagem origem, double[]? pesX, double[]? pesY)
     {
-        // has means pes readings are present. Source coordinates are then in 2048 units
-        // (InitScaleX), otherwise in 1024.
-        bool has = pesY != null;
-        var (q, _) = has ? Tabela.Value : TabelaDoFm26.Value;
+        // comPes means pes readings are present. Source coordinates are then in 2048 units
+        // (ladoFonte), otherwise in 1024.
+        bool comPes = pesY != null;
+        var (q, _) = comPes ? Tabela.Value : TabelaDoFm26.Value;
         int e = kit.Largura / N;
-        double InitScaleX = has ? 2048.0 : N;
-        // g selects the long band (part 1) or the short band (part 2); lado selects the left side,
+        double ladoFonte = comPes ? 2048.0 : N;
+        // longo selects the long band (part 1) or the short band (part 2); esquerda selects the left side,
         // and the right side is mirrored through xx.
-        foreach (bool g in new[] { false, true })
-            foreach (bool lado in new[] { true, false })
+        foreach (bool longo in new[] { false, true })
+            foreach (bool esquerda in new[] { true, false })
             {
-                double inicio = g ? (lado ? 27.25 : 24) : (lado ? 246.5 : 245);
-                double yTopo = g ? 14 : 411.5, yFundo = g ? 321.5 : 721.25;
-                double refX = g ? (has ? 8 : (lado ? 7.30 : 7)) : (has ? (lado ? 490.5 : 491) : (lado ? 251.9 : 250.5));
-                double origX = g ? (has ? 223 : 7.50) : (has ? 734 : 413);
-                double fundoX = g ? (has ? 562 : 314.50) : (has ? 1170 : 720);
-                int largura = g ? 36 : 30;
+                double inicio = longo ? (esquerda ? 27.25 : 24) : (esquerda ? 246.5 : 245);
+                double yTopo = longo ? 14 : 411.5, yFundo = longo ? 321.5 : 721.25;
+                double refX = longo ? (comPes ? 8 : (esquerda ? 7.30 : 7)) : (comPes ? (esquerda ? 490.5 : 491) : (esquerda ? 251.9 : 250.5));
+                double fonteTopo = longo ? (comPes ? 223 : 7.50) : (comPes ? 734 : 413);
+                double fonteFundo = longo ? (comPes ? 562 : 314.50) : (comPes ? 1170 : 720);
+                int largura = longo ? 36 : 30;
                 for (int y = (int)((yTopo - 2) * e); y < (yFundo + 2) * e; ++y)
                 {
                     // h is the row's fraction between yTopo and yFundo, used to interpolate the
-                    // band's source row gole.
+                    // band's source row linhaFonte.
                     double h = Math.Clamp(((y + .5) / e - yTopo) / (yFundo - yTopo), 0.0, 1.0);
-                    double gole = origX + h * (fundoX - origX) - 0.5;
+                    double linhaFonte = fonteTopo + h * (fonteFundo - fonteTopo) - 0.5;
                     int coluna = (int)inicio + largura;
-                    int cy = y / e * N + (lado ? coluna : N - 1 - coluna);
+                    int cy = y / e * N + (esquerda ? coluna : N - 1 - coluna);
                     // Reads the source row at the column just past the band; it replaces the
-                    // interpolation when it falls between origX and fundoX.
-                    double yOrigem = has ? pesY![cy] : q[cy * 2 + 1] / 16.0;
-                    if (yOrigem >= origX && yOrigem <= fundoX) gole = yOrigem;
-                    double origY = g ? LinhaDoPunhoLongo((y + .5) / e, lado, has) : gole;
+                    // interpolation when it falls between fonteTopo and fonteFundo.
+                    double yOrigem = comPes ? pesY![cy] : q[cy * 2 + 1] / 16.0;
+                    if (yOrigem >= fonteTopo && yOrigem <= fonteFundo) linhaFonte = yOrigem;
+                    double origY = longo ? LinhaDoPunhoLongo((y + .5) / e, esquerda, comPes) : linhaFonte;
                     for (int x = (int)((inicio - 10) * e); x < (inicio + largura) * e; x++)
                     {
-                        int xx = lado ? x : kit.Largura - 1 - x;
-                        if (Peca(xx / e, y / e) != (g ? 1 : 2)) continue;
+                        int xx = esquerda ? x : kit.Largura - 1 - x;
+                        if (Peca(xx / e, y / e) != (longo ? 1 : 2)) continue;
                         double d = (x + .5) / e - inicio;
                         double t = Math.Max(0, d);
                         // Inside the band the distance is stretched piecewise. Without pes on the
                         // long band, t = 5 gives 3 × 1.6 + 2 × 0.7 = 6.2.
-                        double lx = g ? Math.Min(t, 5) * 1.45 + Math.Max(0, t - 5) * .72 : t * (has ? .78 : 1);
-                        if (g && !has) lx = Math.Min(t, 3) * 1.6 + Math.Clamp(t - 3, 0, 8) * .70 + Math.Max(0, t - 11) * 1.05;
-                        double lc = has ? (g ? Math.Max(0, -d - .5) * 1.8 : 0) : d * (g ? .67 : 1);
+                        double lx = longo ? Math.Min(t, 5) * 1.45 + Math.Max(0, t - 5) * .72 : t * (comPes ? .78 : 1);
+                        if (longo && !comPes) lx = Math.Min(t, 3) * 1.6 + Math.Clamp(t - 3, 0, 8) * .70 + Math.Max(0, t - 11) * 1.05;
+                        double lc = comPes ? (longo ? Math.Max(0, -d - .5) * 1.8 : 0) : d * (longo ? .67 : 1);
                         double lin = d < 0 ? lc : lx;
-                        double xx2 = refX + lin * (has ? 2 : 1);
-                        double xRef = (lado ? xx2 : InitScaleX - xx2) * origem.Largura / InitScaleX - .5;
-                        double yd = (gole + (origY - gole) * Math.Clamp(1 - t / largura, 0, 1) + .5) * origem.Altura / InitScaleX - .5;
+                        double xFonte = refX + lin * (comPes ? 2 : 1);
+                        double xRef = (esquerda ? xFonte : ladoFonte - xFonte) * origem.Largura / ladoFonte - .5;
+                        double yRef = (linhaFonte + (origY - linhaFonte) * Math.Clamp(1 - t / largura, 0, 1) + .5) * origem.Altura / ladoFonte - .5;
                         // Over the last 10 units of the band, w drops to 0 and the sample moves to
                         // the pixel's own table or pes reading.
                         double w = Math.Clamp((largura - d) / 10, 0, 1);
                         int i = y / e * N + xx / e;
                         if (w < 1)
                         {
-                            double fx = has ? pesX![i] : q[i * 2] / 16.0;
-                            double fy = has ? pesY![i] : q[i * 2 + 1] / 16.0;
-                            // Missing readings (NaN, or SemOrigem/16, which exceeds InitScaleX)
+                            double fx = comPes ? pesX![i] : q[i * 2] / 16.0;
+                            double fy = comPes ? pesY![i] : q[i * 2 + 1] / 16.0;
+                            // Missing readings (NaN, or SemOrigem/16, which exceeds ladoFonte)
                             // leave the pixel unchanged.
-                            if (!double.IsFinite(fx) || !double.IsFinite(fy) || fx >= InitScaleX || fy >= InitScaleX) continue;
-                            xRef += (1 - w) * ((fx + .5) * origem.Largura / InitScaleX - .5 - xRef);
-                            yd += (1 - w) * ((fy + .5) * origem.Altura / InitScaleX - .5 - yd);
+                            if (!double.IsFinite(fx) || !double.IsFinite(fy) || fx >= ladoFonte || fy >= ladoFonte) continue;
+                            xRef += (1 - w) * ((fx + .5) * origem.Largura / ladoFonte - .5 - xRef);
+                            yRef += (1 - w) * ((fy + .5) * origem.Altura / ladoFonte - .5 - yRef);
                         }
-                        var c = Amostrar.Bicubica(origem, xRef, yd) with { A = 255 };
+                        var c = Amostrar.Bicubica(origem, xRef, yRef) with { A = 255 };
                         // For the short band with pes, pixels left of inicio − 1 fade toward a
                         // base kit colour, fully at d ≤ −3: d = −2 gives half.
-                        if (has && !g && d < -1)
+                        if (comPes && !longo && d < -1)
                         {
-                            var baseKit = kit.Get(lado ? 800 : 821, 703);
+                            var baseKit = kit.Get(esquerda ? 800 : 821, 703);
                             c = MisturarTecido(c, baseKit, Math.Clamp((-1 - d) / 2.0, 0, 1));
                         }
                         kit.Set(xx, y, c);
@@ -792,8 +792,8 @@ public static partial class Fm27
         int e = kit.Largura / N;
         // Both background colours are read before the loop, so records written later do not change
         // them.
-        var fundoTerço = kit.Get(800 * e, 703 * e);
-        var fundoQuarto = kit.Get(821 * e, 702 * e);
+        var fundoEsquerdo = kit.Get(800 * e, 703 * e);
+        var fundoDireito = kit.Get(821 * e, 702 * e);
         foreach (var (esc, x, y, ox, oy, w) in ForroDosPunhos.Value)
         {
             // Only records whose scale byte matches the output scale are applied.
@@ -802,7 +802,7 @@ public static partial class Fm27
             {
                 // For pes input, the record's pixel takes one of the two background colours,
                 // depending on which side of column 810·e it lies.
-                kit.Set(x, y, x < 810 * e ? fundoTerço : fundoQuarto);
+                kit.Set(x, y, x < 810 * e ? fundoEsquerdo : fundoDireito);
                 continue;
             }
             if (w == 0) continue;
@@ -955,8 +955,8 @@ public static partial class Fm27
         // copied.
         if (fm24 != null)
         {
-            PintarMapaFm24(kit, fm24, CamisaFm24.Value);
-            PintarMapaFm24(kit, fm24, GolaFm24.Value);
+            PintarMapa(kit, fm24, CamisaFm24.Value);
+            PintarMapa(kit, fm24, GolaFm24.Value);
         }
 
         Assinatura(kit, base1024);
@@ -982,7 +982,7 @@ public static partial class Fm27
                     int i = y / 2 * N + x / 2;
                     if (p[i] != 2) continue;
                     if (Math.Abs(tx - 514) < 62 && Math.Abs(ty - 596) < 62) continue;
-                    if (Origem2x(q, p, tx, ty, 2, out double fx, out double fy) &&
+                    if (OrigemBilinear(q, p, tx, ty, 2, out double fx, out double fy) &&
                         origem!.Ler(fx, fy, .5, 0, 0, .5, 2, out var cor, out _, out _, out _))
                         ampliado.Set(x, y, cor with { A = 255 });
                 }
@@ -999,7 +999,7 @@ public static partial class Fm27
         return hd;
     }
 
-    internal static (int x0, int y0, int w, ushort[] q) LerMapaFm24(string nome)
+    internal static (int x0, int y0, int w, ushort[] q) LerMapa(string nome)
     {
         using var s = Recursos.Abrir(nome) ?? throw new System.IO.FileNotFoundException(nome);
         using var gz = new GZipStream(s, CompressionMode.Decompress);
@@ -1012,19 +1012,19 @@ public static partial class Fm27
         return (x0, y0, w, q);
     }
 
-    // q vale 0xFFFF onde nada será lido.
-    internal static void PintarMapaFm24(Imagem kit, Imagem fm24, (int x0, int y0, int w, ushort[] q) mapa)
+    // q vale SemOrigem onde nada será lido.
+    internal static void PintarMapa(Imagem kit, Imagem fonte, (int x0, int y0, int w, ushort[] q) mapa)
     {
         var (x0, y0, w, q) = mapa;
         // Pair index i/2 gives column (i/2) % w and row (i/2) / w inside the region.
         for (int i = 0; i < q.Length; i += 2)
         {
-            if (q[i] == 0xFFFF) continue;
+            if (q[i] == SemOrigem) continue;
             // Sixteenths of a 1024 grid rescaled to the source: q 1600 on a 2048 source gives
             // (100.5) × 2 − 0.5 = 200.5.
-            double fx = (q[i] / 16.0 + .5) * fm24.Largura / 1024.0 - .5;
-            double fy = (q[i + 1] / 16.0 + .5) * fm24.Altura / 1024.0 - .5;
-            kit.Set(x0 + (i / 2) % w, y0 + (i / 2) / w, Amostrar.Bicubica(fm24, fx, fy) with { A = 255 });
+            double fx = (q[i] / 16.0 + .5) * fonte.Largura / 1024.0 - .5;
+            double fy = (q[i + 1] / 16.0 + .5) * fonte.Altura / 1024.0 - .5;
+            kit.Set(x0 + (i / 2) % w, y0 + (i / 2) / w, Amostrar.Bicubica(fonte, fx, fy) with { A = 255 });
         }
     }
 
@@ -1128,11 +1128,9 @@ public static partial class Fm27
     public static bool NoInteriorDaGola(int x, int y) => DentroDaGola.Value[y * N + x];
 
     // Estende a leitura do pes para os pixels sem origem, extrapolando dos vizinhos.
-    private static void EstenderPeloPes(Imagem kit, byte[] p, Conversor.OrigemPes origem, double[] px, double[] py, int[] ilha)
+    private static void EstenderPeloPes(Imagem kit, byte[] p, Conversor.OrigemPes origem, double[] pesX, double[] pesY, int[] ilha)
     {
-        // The span is turned into an array because a span cannot be captured by the lambda below.
-        ReadOnlySpan<(int dx, int dy)> dirs = [(1, 0), (-1, 0), (0, 1), (0, -1), (1, 1), (1, -1), (-1, 1), (-1, -1)];
-        var dirsArr = dirs.ToArray();
+        (int dx, int dy)[] direcoes = [(1, 0), (-1, 0), (0, 1), (0, -1), (1, 1), (1, -1), (-1, 1), (-1, -1)];
         var pendentes = new List<int>();
         for (int i = 0; i < N * N; i++)
         {
@@ -1151,23 +1149,23 @@ public static partial class Fm27
                 int x = i % N, y = i / N, peca = p[i] & 127;
                 double somaX = 0, somaY = 0, escX = 0, escY = 0;
                 int n = 0, ilhaVizinha = 0;
-                foreach (var (dx, dy) in dirsArr)
+                foreach (var (dx, dy) in direcoes)
                 {
                     // Linear extrapolation 2a − b from two neighbours along each of 8 directions:
-                    // px[a] 10 and px[b] 9 predict 11.
+                    // pesX[a] 10 and pesX[b] 9 predict 11.
                     int x1 = x - dx, y1 = y - dy, x2 = x - 2 * dx, y2 = y - 2 * dy;
                     if (x2 < 0 || y2 < 0 || x2 >= N || y2 >= N || x1 < 0 || y1 < 0 || x1 >= N || y1 >= N) continue;
                     int a = y1 * N + x1, b = y2 * N + x2;
                     // Both neighbours must have a reading, share the pixel's part and lie on the
                     // same island.
-                    if (double.IsNaN(px[a]) || double.IsNaN(px[b]) || (p[a] & 127) != peca || (p[b] & 127) != peca || ilha[a] != ilha[b]) continue;
-                    somaX += 2 * px[a] - px[b];
-                    somaY += 2 * py[a] - py[b];
+                    if (double.IsNaN(pesX[a]) || double.IsNaN(pesX[b]) || (p[a] & 127) != peca || (p[b] & 127) != peca || ilha[a] != ilha[b]) continue;
+                    somaX += 2 * pesX[a] - pesX[b];
+                    somaY += 2 * pesY[a] - pesY[b];
                     // A diagonal step counts as distance 2, so the spacing estimate is per unit
                     // step.
                     int distancia = Math.Max(1, Math.Abs(dx) + Math.Abs(dy));
-                    escX += Math.Abs(px[a] - px[b]) / distancia;
-                    escY += Math.Abs(py[a] - py[b]) / distancia;
+                    escX += Math.Abs(pesX[a] - pesX[b]) / distancia;
+                    escY += Math.Abs(pesY[a] - pesY[b]) / distancia;
                     ilhaVizinha = ilha[a];
                     n++;
                 }
@@ -1182,8 +1180,8 @@ public static partial class Fm27
             if (novos.IsEmpty) break;
             foreach (var (i, nx, ny, ilhaNova, sx, sy) in novos)
             {
-                px[i] = nx;
-                py[i] = ny;
+                pesX[i] = nx;
+                pesY[i] = ny;
                 ilha[i] = ilhaNova;
                 p[i] = (byte)(p[i] & 127);
                 // The colour is sampled with a spacing of at least 1 on each axis, and the flag is
@@ -1270,7 +1268,7 @@ public static partial class Fm27
                 // Background, hole, unmapped and unresolved pixels are filled by upscaling the
                 // finished 1024 kit.
                 if (peca == 0 || peca == 5 || peca == 6 || (p[i] & Completa) != 0 || q[i * 2] == SemOrigem ||
-                    !Origem2x(q, p, tx, ty, peca, out double fx, out double fy))
+                    !OrigemBilinear(q, p, tx, ty, peca, out double fx, out double fy))
                 {
                     hd.Set(x, y, Amostrar.Bilinear(kit1024, tx, ty) with { A = 255 });
                     continue;
@@ -1293,7 +1291,7 @@ public static partial class Fm27
     }
 
     // Origem (bilinear) no ponto (tx, ty) usando só os vizinhos da mesma peça com origem.
-    private static bool Origem2x(ushort[] q, byte[] p, double tx, double ty, int peca, out double fx, out double fy)
+    private static bool OrigemBilinear(ushort[] q, byte[] p, double tx, double ty, int peca, out double fx, out double fy)
     {
         // Bilinear blend over the four corners around (tx, ty), keeping only corners of the same
         // part that are unflagged and have a source.

@@ -7,14 +7,14 @@ namespace KitConverter.Services;
 public static partial class Fm27
 {
     /// <summary>
-    /// Source row for table row v on one side (lado true is the left, AnelLongo's first list):
-    /// the PES row in 2048 units when pes is true, the FM26 row otherwise. Rows outside the list
+    /// Source row for table row v on one side (esquerda true is the left, AnelLongo's first list):
+    /// the PES row in 2048 units when comPes is true, the FM26 row otherwise. Rows outside the list
     /// take its first or last entry.
     /// </summary>
-    private static double LinhaDoPunhoLongo(double v, bool lado, bool pes)
+    private static double LinhaDoPunhoLongo(double v, bool esquerda, bool comPes)
     {
-        var anel = AnelLongo[lado ? 0 : 1];
-        double Valor((double, double, double) p) => pes ? p.Item3 : p.Item2;
+        var anel = AnelLongo[esquerda ? 0 : 1];
+        double Valor((double, double, double) p) => comPes ? p.Item3 : p.Item2;
         if (v <= anel[0].Item1) return Valor(anel[0]);
         for (int i = 1; i < anel.Length; i++)
         {

@@ -35,7 +35,7 @@ public static partial class Fm27
                 int i = cy * N + cx, peca = p[i] & 127;
                 // Pixels Fm27 fills rather than reads give nothing back.
                 if (peca == 0 || peca == 5 || peca == 6 || (p[i] & Completa) != 0 || q[i * 2] == SemOrigem ||
-                    !Origem2x(q, p, tx, ty, peca, out double fx, out double fy)) continue;
+                    !OrigemBilinear(q, p, tx, ty, peca, out double fx, out double fy)) continue;
                 // The FM26 point in output pixels: at 2x, table point f is pixel 2f + 0.5.
                 double u = (fx + .5) * e - .5, v = (fy + .5) * e - .5;
                 int ox = (int)Math.Round(u), oy = (int)Math.Round(v);
