@@ -143,8 +143,7 @@ namespace KitConverter
         private void Origem_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (Origem.SelectedItem is not string o) return;
-            var destinos = Perfis.Destinos(o);
-            var nomes = destinos.Select(p => p.DestinoCurto).ToList();
+            var nomes = Perfis.Destinos(o).Select(p => p.DestinoCurto).ToList();
             var atual = Destino.SelectedItem as string;
             Destino.ItemsSource = nomes;
             Destino.SelectedItem = nomes.Contains(atual) ? atual : nomes[0];

@@ -227,10 +227,10 @@ public sealed class Clubes
 
     // 1 = nome igual; perto de 0 = sem relação.
     // Reserva ou segundo time perde 0,3.
-    static double Nota(string alvo, HashSet<string> tokensAlvo, string junto, Indice n)
+    static double Nota(string alvo, HashSet<string> tokensAlvo, string junto, Indice candidato)
     {
         double nota;
-        if (n.Norm == alvo) nota = 1;
+        if (candidato.Norm == alvo) nota = 1;
         else
         {
             // Token ratio: matches over the union, where a prefix counts 0.7. For "inter" against
@@ -238,23 +238,23 @@ public sealed class Clubes
             // 0.85.
             var toques = 0d; // cada termo pesa 1, ou 0,7 quando é só o começo de uma palavra do outro
             foreach (var t in tokensAlvo)
-                if (n.Tokens.Contains(t)) toques++;
-                else if (t.Length >= 3 && n.Tokens.Any(x => x.StartsWith(t, StringComparison.Ordinal) || (x.Length >= 3 && t.StartsWith(x, StringComparison.Ordinal)))) toques += 0.7;
-            var uniao = tokensAlvo.Count + n.Tokens.Count - toques;
+                if (candidato.Tokens.Contains(t)) toques++;
+                else if (t.Length >= 3 && candidato.Tokens.Any(x => x.StartsWith(t, StringComparison.Ordinal) || (x.Length >= 3 && t.StartsWith(x, StringComparison.Ordinal)))) toques += 0.7;
+            var uniao = tokensAlvo.Count + candidato.Tokens.Count - toques;
             var porTermos = uniao <= 0 ? 0 : toques / uniao;
-            var contem = n.Norm.Length > 3 && (alvo.Contains(n.Norm) || n.Norm.Contains(alvo)) ? 0.85 : 0;
+            var contem = candidato.Norm.Length > 3 && (alvo.Contains(candidato.Norm) || candidato.Norm.Contains(alvo)) ? 0.85 : 0;
             nota = Math.Max(porTermos, contem);
 
             // Forma escrita colada ("Real Madrid" vs "RealMadrid"): casa se couber em poucas edições.
-            var maior = Math.Max(junto.Length, n.Junto.Length);
+            var maior = Math.Max(junto.Length, candidato.Junto.Length);
             // The edit budget shrinks as the score rises: with a joined length of 20 it is 12 at a
             // score of 0.35 and 2 at 0.85; above 0.95 it goes negative and this step is skipped.
             var folga = (int)(maior * (1 - Math.Max(nota, 0.35) / 0.95));
-            if (maior > 0 && Math.Abs(junto.Length - n.Junto.Length) <= folga)
-                nota = Math.Max(nota, Semelhanca(junto, n.Junto, folga) * 0.95);
+            if (maior > 0 && Math.Abs(junto.Length - candidato.Junto.Length) <= folga)
+                nota = Math.Max(nota, Semelhanca(junto, candidato.Junto, folga) * 0.95);
         }
         // This also hits exact matches, so the score can go below the 0.35 cut or become negative.
-        if (n.Reserva) nota -= 0.3;
+        if (candidato.Reserva) nota -= 0.3;
         return nota;
     }
 

@@ -18,38 +18,38 @@ public static class Ftex
             throw new InvalidDataException(Path.GetFileName(caminho) + " não é um arquivo FTEX.");
 
         ushort fmt = BitConverter.ToUInt16(d, 8), w = BitConverter.ToUInt16(d, 10), h = BitConverter.ToUInt16(d, 12);
-        int partes = BitConverter.ToInt32(d, 64), pixels = BitConverter.ToInt32(d, 68);
-        ushort total = BitConverter.ToUInt16(d, 78);
+        int inicioTabela = BitConverter.ToInt32(d, 64), tamanho = BitConverter.ToInt32(d, 68);
+        ushort numPartes = BitConverter.ToUInt16(d, 78);
 
         // The table must fit in the file, and the declared size can't exceed the chunk count times
         // the 65536-byte maximum chunk.
-        if (pixels < 0 || partes < 0 || (long)partes + total * 8L > d.Length || pixels > total * 65536L)
+        if (tamanho < 0 || inicioTabela < 0 || (long)inicioTabela + numPartes * 8L > d.Length || tamanho > numPartes * 65536L)
             throw new InvalidDataException(Path.GetFileName(caminho) + " está corrompido.");
 
-        var bruto = new byte[pixels];
+        var bruto = new byte[tamanho];
         int pos = 0;
-        for (int i = 0; i < total; i++)
+        for (int i = 0; i < numPartes; i++)
         {
             // Each 8-byte table entry holds the stored size, the unpacked size and an offset from
             // the table start with its top two bits masked off.
-            int e = partes + i * 8;
-            int cont = BitConverter.ToUInt16(d, e), raw = BitConverter.ToUInt16(d, e + 2);
-            long inicio = partes + (long)(BitConverter.ToUInt32(d, e + 4) & 0x3FFFFFFF);
+            int e = inicioTabela + i * 8;
+            int tamanhoGuardado = BitConverter.ToUInt16(d, e), tamanhoReal = BitConverter.ToUInt16(d, e + 2);
+            long inicio = inicioTabela + (long)(BitConverter.ToUInt32(d, e + 4) & 0x3FFFFFFF);
             // 0 stands for a full 65536-byte chunk, which a 16-bit field can't hold.
-            if (raw == 0) raw = 65536;
-            if (inicio + cont > d.Length || (long)pos + raw > bruto.Length)
+            if (tamanhoReal == 0) tamanhoReal = 65536;
+            if (inicio + tamanhoGuardado > d.Length || (long)pos + tamanhoReal > bruto.Length)
                 throw new InvalidDataException(Path.GetFileName(caminho) + " está corrompido.");
             int ini = (int)inicio;
             // Equal sizes mean a stored chunk; ReadExactly throws if a compressed one inflates to
             // fewer bytes than declared.
-            if (cont == raw)
-                System.Buffer.BlockCopy(d, ini, bruto, pos, raw);
+            if (tamanhoGuardado == tamanhoReal)
+                System.Buffer.BlockCopy(d, ini, bruto, pos, tamanhoReal);
             else
             {
-                using var z = new ZLibStream(new MemoryStream(d, ini, cont), CompressionMode.Decompress);
-                z.ReadExactly(bruto, pos, raw);
+                using var z = new ZLibStream(new MemoryStream(d, ini, tamanhoGuardado), CompressionMode.Decompress);
+                z.ReadExactly(bruto, pos, tamanhoReal);
             }
-            pos += raw;
+            pos += tamanhoReal;
         }
 
         return fmt switch

@@ -12,10 +12,10 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Language = Windows.Globalization.Language;
 using OcrEngine = Windows.Media.Ocr.OcrEngine;
-using WindowsBitmap = Windows.Graphics.Imaging.BitmapDecoder;
-using WindowsImage = Windows.Graphics.Imaging.SoftwareBitmap;
-using WindowsImageFormat = Windows.Graphics.Imaging.BitmapPixelFormat;
-using WindowsImageAlphaMode = Windows.Graphics.Imaging.BitmapAlphaMode;
+using WindowsBitmapDecoder = Windows.Graphics.Imaging.BitmapDecoder;
+using WindowsSoftwareBitmap = Windows.Graphics.Imaging.SoftwareBitmap;
+using WindowsBitmapPixelFormat = Windows.Graphics.Imaging.BitmapPixelFormat;
+using WindowsBitmapAlphaMode = Windows.Graphics.Imaging.BitmapAlphaMode;
 
 namespace KitConverter.Services;
 
@@ -49,10 +49,10 @@ public static class GolaEscrita
     /// </summary>
     private const int Lado = 2048;
 
-    // (janela, passo, fator de ampliação, esticar contraste?). A primeira passada
+    // (largura e altura da janela, fator de ampliação, esticar contraste?). A primeira passada
     // preserva o contraste original do nome gravado; a segunda ataca versões de baixo
-    // contraste (prata/ciano e services alternativos) sem estragar as amarelas.
-    private static readonly (int l, int a, int escala, bool contraste)[] Passadas =
+    // contraste (prata/ciano e estilos alternativos) sem estragar as amarelas.
+    private static readonly (int largura, int altura, int escala, bool contraste)[] Passadas =
     {
         (1024, 256, 2, false),
         (512, 192, 3, true),
@@ -80,7 +80,7 @@ public static class GolaEscrita
         {
             var textura = await Task.Run(() => Carregar(arquivo));
             foreach (var passada in Passadas)
-                foreach (var area in Areas(passada.l, passada.a))
+                foreach (var area in Areas(passada.largura, passada.altura))
                 {
                     // Cancellation is checked between tiles; a recognition already started runs to
                     // its end.
@@ -101,13 +101,13 @@ public static class GolaEscrita
         finally { Fila.Release(); }
     }
 
-    private static IEnumerable<Int32Rect> Areas(int l, int a)
+    private static IEnumerable<Int32Rect> Areas(int largura, int altura)
     {
         // Rows start at the bottom and climb by half a tile height, columns move right by half a
         // width: 1024 × 256 gives 15 rows of 3 tiles, 512 × 192 gives 20 rows of 7.
-        for (int y = Lado - a; y >= 0; y -= a / 2)
-            for (int x = 0; x + l <= Lado; x += l / 2)
-                yield return new Int32Rect(x, y, l, a);
+        for (int y = Lado - altura; y >= 0; y -= altura / 2)
+            for (int x = 0; x + largura <= Lado; x += largura / 2)
+                yield return new Int32Rect(x, y, largura, altura);
     }
 
     private static BitmapSource Carregar(string arquivo)
@@ -129,7 +129,7 @@ public static class GolaEscrita
         return congelado;
     }
 
-    private static async Task<WindowsImage> Pedaco(BitmapSource textura, Int32Rect area, int escala, bool contraste)
+    private static async Task<WindowsSoftwareBitmap> Pedaco(BitmapSource textura, Int32Rect area, int escala, bool contraste)
     {
         byte[] bytes = await Task.Run(() =>
         {
@@ -146,9 +146,9 @@ public static class GolaEscrita
         // The tile goes through an in-memory PNG to become a Windows SoftwareBitmap for the OCR
         // engine; the caller disposes it.
         using var stream = new MemoryStream(bytes).AsRandomAccessStream();
-        var decoder = await WindowsBitmap.CreateAsync(stream);
+        var decoder = await WindowsBitmapDecoder.CreateAsync(stream);
 
-        return await decoder.GetSoftwareBitmapAsync(WindowsImageFormat.Bgra8, WindowsImageAlphaMode.Premultiplied);
+        return await decoder.GetSoftwareBitmapAsync(WindowsBitmapPixelFormat.Bgra8, WindowsBitmapAlphaMode.Premultiplied);
     }
 
     private static BitmapSource Esticar(BitmapSource origem)

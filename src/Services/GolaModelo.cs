@@ -314,7 +314,7 @@ public sealed class GolaModelo
         const double Halo = 3.5;    // antialias da saia, fora do contorno
         // Only a 120×120 window around the ring centre, clipped to the kit, is touched.
         var anel = Conversor.Redonda.Value;
-        var (pts_raio0, out_raio0) = Contorno(anel);
+        var (raiosDentro, raiosFora) = Contorno(anel);
         int ix0 = (int)(anel.Cx - 60), ix1 = (int)(anel.Cx + 60);
         int iy0 = (int)(anel.Cy - 60), iy1 = (int)(anel.Cy + 60);
         for (int y = Math.Max(0, iy0); y < Math.Min(kit.Altura, iy1); y++)
@@ -335,7 +335,7 @@ public sealed class GolaModelo
                         // the lattice. A class above 60000 takes the pes colour at the mesh
                         // coordinates, a class between 30000 and 40000 takes corDentro, and any
                         // other class adds nothing.
-                        if (!NoAngulo(pts_raio0, a, out var d) || !NoAngulo(out_raio0, a, out var f))
+                        if (!NoAngulo(raiosDentro, a, out var d) || !NoAngulo(raiosFora, a, out var f))
                         {
                             var c = Classe(fx, fy);
                             int ti0 = PontoDaTabela(fx, fy);
@@ -388,7 +388,7 @@ public sealed class GolaModelo
                 // Covered subsamples contribute their sum divided by 16, and the original fills
                 // the uncovered share. For example, 12 of 16 covered gives m = 0.75 and keeps 25%
                 // of the original.
-                var m = cov / (double)(SS * SS);
+                var m = cov / (SS * SS);
                 kit.Set(x, y, new Cor(
                     (byte)Math.Round(sr / (SS * SS) + original.R * (1 - m)),
                     (byte)Math.Round(sg / (SS * SS) + original.G * (1 - m)),

@@ -61,22 +61,22 @@ public sealed class Imagem(int largura, int altura)
                         for (int i = 0; i < rx; i++)
                         {
                             int k = ((y * ry + j) * Largura + x * rx + i) * 4;
-                            sr += Px[k]; sg += Px[k + 1]; sb += Px[k + 2]; sa += Px[k + 3];
+                            sb += Px[k]; sg += Px[k + 1]; sr += Px[k + 2]; sa += Px[k + 3];
                         }
                     var o = (y * largura + x) * 4;
-                    r.Px[o] = (byte)(sr / area); r.Px[o + 1] = (byte)(sg / area);
-                    r.Px[o + 2] = (byte)(sb / area); r.Px[o + 3] = (byte)(sa / area);
+                    r.Px[o] = (byte)(sb / area); r.Px[o + 1] = (byte)(sg / area);
+                    r.Px[o + 2] = (byte)(sr / area); r.Px[o + 3] = (byte)(sa / area);
                 }
             return r;
         }
-        var out_ = new Imagem(largura, altura);
+        var resultado = new Imagem(largura, altura);
         // Pixel centres stay aligned: target x maps to (x + 0.5)·ex − 0.5. Upscaling 1024→2048
         // gives ex = 0.5, so x = 0 samples source position −0.25.
         double ex = (double)Largura / largura, ey = (double)Altura / altura;
         for (int y = 0; y < altura; y++)
             for (int x = 0; x < largura; x++)
-                out_.Set(x, y, Amostrar.Bilinear(this, (x + 0.5) * ex - 0.5, (y + 0.5) * ey - 0.5));
-        return out_;
+                resultado.Set(x, y, Amostrar.Bilinear(this, (x + 0.5) * ex - 0.5, (y + 0.5) * ey - 0.5));
+        return resultado;
     }
 
     public static Imagem Abrir(string caminho)

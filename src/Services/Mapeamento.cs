@@ -1,7 +1,7 @@
 /*
  * Reads a mesh mapping from JSON embedded in the assembly. Carregar opens the resource and Ler
  * builds the sizes and regions. Each region's source points pass through PuxarLados, which changes
- * x, and then AjustarCostas, which changes y. Target points pass through AjustarCalcao, which
+ * x, and then AjustarCostas, which changes y. Target points pass through AjustarMeiasECalcoes, which
  * changes x. Each adjustment is picked by region name and overwrites the arrays JsonPontos built,
  * so no unadjusted copy remains. Regiao keeps the per-region data and reads Origem as a row-major
  * grid.
@@ -73,7 +73,7 @@ public sealed class Mapeamento
     /// <summary>
     /// Ajusta horizontalmente os pontos de destino das meias e dos calcoes.
     /// </summary>
-    private static double[][] AjustarCalcao(string nome, double[][] pontos)
+    private static double[][] AjustarMeiasECalcoes(string nome, double[][] pontos)
     {
         // Piecewise-linear map that keeps 0 and 350 fixed and is continuous at each break: 37 goes
         // to 15, 182 stays 182, and 319 goes to frenteFm.
@@ -139,30 +139,28 @@ public sealed class Mapeamento
         // KeyNotFoundException when one is absent.
         using var doc = JsonDocument.Parse(s);
         var r = doc.RootElement;
-        int[] ints(string p) => r.GetProperty(p).EnumerateArray().Select(o => o.GetInt32()).ToArray();
-        var m = new Mapeamento
+        int[] Inteiros(string p) => r.GetProperty(p).EnumerateArray().Select(o => o.GetInt32()).ToArray();
+        return new Mapeamento
         {
-            Origem = ints("source_size"), Destino = ints("target_size"), AmostraFundo = ints("background_sample"),
+            Origem = Inteiros("source_size"), Destino = Inteiros("target_size"), AmostraFundo = Inteiros("background_sample"),
             Regioes = r.GetProperty("regions").EnumerateArray().Select(g =>
             {
                 // z_order and grid_columns fall back to 0 and interpolation to null when missing.
-                var reg = new Regiao
+                return new Regiao
                 {
                     Nome = g.GetProperty("name").GetString() ?? "",
                     Ordem = g.TryGetProperty("z_order", out var oz) ? oz.GetInt32() : 0,
                     Interpolacao = g.TryGetProperty("interpolation", out var oi) ? oi.GetString() : null,
                     Origem = AjustarCostas(g.GetProperty("name").GetString(),
                               PuxarLados(g.GetProperty("name").GetString(), JsonPontos(g.GetProperty("source_points")))),
-                    Destino = AjustarCalcao(g.GetProperty("name").GetString(),
+                    Destino = AjustarMeiasECalcoes(g.GetProperty("name").GetString(),
                                JsonPontos(g.GetProperty("target_points"))),
                     Triangulos = g.GetProperty("triangles").EnumerateArray()
                         .Select(t => t.EnumerateArray().Select(v => v.GetInt32()).ToArray()).ToArray(),
                     Colunas = g.TryGetProperty("grid_columns", out var oc) ? oc.GetInt32() : 0
                 };
-                return reg;
             }).ToList()
         };
-        return m;
     }
 
     /// <summary>Regiao de mapeamento: pontos, triangulos, interpolacao.</summary>
