@@ -180,7 +180,7 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
         // The flags are tested in order and the first match wins, so a profile with several flags
         // set gets the first prompt in this list.
         Perfil p = Perfis.Atual;
-        (string tit_key, string dica_key) = p switch
+        (string chaveTitulo, string chaveDica) = p switch
         {
             _ when p.DeFc26 => ("ind.solteFc", "ind.solteDicaFc"),
             _ when p.DeFm24 => ("ind.solteFm24", "ind.solteDicaFm24"),
@@ -188,8 +188,8 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
             _ when p.DeFm26 => ("ind.solteFm26", "ind.solteDicaFm26"),
             _ => ("ind.solte", "ind.solteDica"),
         };
-        TextoSolte.Text = FmKits.Localizacao.Loc.T(tit_key);
-        TextoSolteDica.Text = FmKits.Localizacao.Loc.T(dica_key);
+        TextoSolte.Text = FmKits.Localizacao.Loc.T(chaveTitulo);
+        TextoSolteDica.Text = FmKits.Localizacao.Loc.T(chaveDica);
     }
 
     private void TraduzirTextos()
@@ -290,7 +290,6 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
             _pegandoCor = false;
 
             // prévia do kit do jogo (redimensionada fora da thread da interface)
-            var img = PreviaPes;
             var prev = await Task.Run(() =>
             {
                 // Wide textures are scaled to 1024×1024 for the preview. Smaller ones are copied,
@@ -302,7 +301,7 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
                 return r.ParaBitmap();
             });
             if (abertura != _aberturas) return;
-            img.Source = prev;
+            PreviaPes.Source = prev;
             Vazio.Visibility = Visibility.Collapsed;
             NomeArquivo.Text = Path.GetFileName(caminho);
 
@@ -357,10 +356,10 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
                 // Example: suggestions scoring 0.9, 0.75 and 0.6. The best, 0.9, reaches 0.8, so
                 // those at or above 0.7 (the first two) compete, and the one with the lower Ordem
                 // wins. If the best scored 0.79, no club would be assumed.
-                var pal = _clubes.Sugerir(_paisPasta, _clubePasta, 3);
+                var sugestoes = _clubes.Sugerir(_paisPasta, _clubePasta, 3);
                 // só assume uma sugestão se a melhor nota for alta; entre as próximas dela, fica a de menor ordem
-                if (pal is { Count: > 0 } && pal[0].Nota >= 0.8)
-                    _clube = pal.Where(x => x.Nota >= pal[0].Nota - 0.2).MinBy(x => x.Clube.Ordem)!.Clube;
+                if (sugestoes is { Count: > 0 } && sugestoes[0].Nota >= 0.8)
+                    _clube = sugestoes.Where(x => x.Nota >= sugestoes[0].Nota - 0.2).MinBy(x => x.Clube.Ordem)!.Clube;
             }
         }
         else
@@ -406,16 +405,16 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
             // result.
             if (p.DeFm26) return new ResultadoConversao(pes, default, default, pes, pes);
             if (!p.DeFc26) return Conversor.Converter(pes, op);
-            // FC²⁶: com o arquivo, conversão própria; sem ele, passa pelo formato do PES e completa o kit
+            // FC 26: com o arquivo, conversão própria; sem ele, passa pelo formato do PES e completa o kit
             if (arquivo != null) return Fc26.Converter(pes, arquivo, op, false, false, true);
             // Set on this run's own options object only.
             op.GolaPintada = true;
-            ResultadoConversao d = Conversor.Converter(Fc26.ParaPes(pes), op);
+            ResultadoConversao convertido = Conversor.Converter(Fc26.ParaPes(pes), op);
             // Both the kit and its collar-less copy are completed, so both slots of the result
             // hold the completed texture.
-            Fc26.Completar(d.Kit, null, null, true);
-            Fc26.Completar(d.SemGola, null, null, true);
-            return d;
+            Fc26.Completar(convertido.Kit, null, null, true);
+            Fc26.Completar(convertido.SemGola, null, null, true);
+            return convertido;
         });
         // kit final com a cor de gola escolhida
         Cor? cor = _corGola;
@@ -440,7 +439,7 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
         BotaoSalvar.IsEnabled = BotaoSalvarComo.IsEnabled = Botao3D.IsEnabled = true;
         // o 3D abre sozinho após a conversão, a não ser que a pessoa o tenha fechado
         if (_3d == null && !_3dFechado) Ver3D_Click(this, new RoutedEventArgs());
-        BotaoGola.IsEnabled = !p.DeFm26; // o FM²⁶ usa gola do molde, sem opção
+        BotaoGola.IsEnabled = !p.DeFm26; // o FM 26 usa gola do molde, sem opção
         AtualizarNome();
         LogService.Registrar($"Converted {_arquivo} ({Perfis.Atual.Nome})");
         _status(FmKits.Localizacao.Loc.T("ind.convertido", Path.GetFileName(_arquivo!), Perfis.Atual.Nome));
@@ -790,24 +789,24 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
         // Fm27.
         if (_final == null || p.ParaPes || (p.DeFm26 && !p.ParaFm27))
         {
-            PainelNoKit.Visibility = Visibility.Collapsed;
+            BotaoNoKit.Visibility = Visibility.Collapsed;
             return;
         }
         // Offsets are given on a 1024-wide layout and scaled by the integer factor. A 2048-wide
-        // final gives esc 2, so the crop is 560 pixels wide.
-        int esc = _final.Largura / 1024;
+        // final gives escala 2, so the crop is 560 pixels wide.
+        int escala = _final.Largura / 1024;
         int x0 = p.ParaFm27 ? Fm27.AssX : 372, y0 = p.ParaFm27 ? Fm27.AssY : 0;
-        int lado = p.ParaFm27 ? 108 : 130;
-        var nk = new Imagem(280 * esc, lado * esc);
-        for (int y = 0; y < lado * esc; y++)
-            for (int x = 0; x < 280 * esc; x++)
+        int altura = p.ParaFm27 ? Fm27.AssH : 130;
+        var recorte = new Imagem(280 * escala, altura * escala);
+        for (int y = 0; y < altura * escala; y++)
+            for (int x = 0; x < 280 * escala; x++)
             {
-                Cor c = _final.Get(x0 * esc + x, y0 * esc + y);
+                Cor c = _final.Get(x0 * escala + x, y0 * escala + y);
                 c.A = 255; // sem transparência na prévia
-                nk.Set(x, y, c);
+                recorte.Set(x, y, c);
             }
-        _noKit = nk.ParaBitmap();
-        PainelNoKit.Visibility = Visibility.Visible;
+        _noKit = recorte.ParaBitmap();
+        BotaoNoKit.Visibility = Visibility.Visible;
     }
 
     private void AmpliarNoKit_Click(object sender, RoutedEventArgs e)
@@ -958,10 +957,10 @@ public partial class ConversorIndividual : System.Windows.Controls.UserControl
     private void PreviaFm_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
     {
         if (_inicioArrasto is not Point inicio || e.LeftButton != MouseButtonState.Pressed || _resultado == null) return;
-        Vector mover = e.GetPosition(PreviaFm) - inicio;
+        Vector deslocamento = e.GetPosition(PreviaFm) - inicio;
         // The drag begins only once the move exceeds the system threshold on either axis.
-        if (Math.Abs(mover.X) < SystemParameters.MinimumHorizontalDragDistance
-            && Math.Abs(mover.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+        if (Math.Abs(deslocamento.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(deslocamento.Y) < SystemParameters.MinimumVerticalDragDistance) return;
         _inicioArrasto = null; // um arrasto por toque
 
         try

@@ -85,22 +85,22 @@ public sealed class Visualizador3D : Border
         _vista.Camera = _camera;
 
         // Luz difusa e homogênea: ambiente + direcionais de lados opostos.
-        var luzes = new Model3DGroup();
-        luzes.Children.Add(new AmbientLight(Color.FromRgb(105, 105, 105)));
-        luzes.Children.Add(new DirectionalLight(Color.FromRgb(165, 165, 165), new Vector3D(-0.45, -0.35, -1))); // frente
-        luzes.Children.Add(new DirectionalLight(Color.FromRgb(70, 70, 75), new Vector3D(0.8, -0.1, -0.3)));    // esquerda
-        luzes.Children.Add(new DirectionalLight(Color.FromRgb(60, 60, 60), new Vector3D(0.2, -0.3, 1)));       // trás
+        var cena = new Model3DGroup();
+        cena.Children.Add(new AmbientLight(Color.FromRgb(105, 105, 105)));
+        cena.Children.Add(new DirectionalLight(Color.FromRgb(165, 165, 165), new Vector3D(-0.45, -0.35, -1))); // frente
+        cena.Children.Add(new DirectionalLight(Color.FromRgb(70, 70, 75), new Vector3D(0.8, -0.1, -0.3)));    // esquerda
+        cena.Children.Add(new DirectionalLight(Color.FromRgb(60, 60, 60), new Vector3D(0.2, -0.3, 1)));       // trás
         // Cor básica: cinza médio, opaco (DiffuseMaterial puro → sem brilho lustroso).
-        foreach (var part in mesh)
+        foreach (var peca in mesh)
         {
             // Each piece gets its own GeometryModel3D so DefinirTextura can later replace its
             // materials without rebuilding geometry.
-            var m = new GeometryModel3D(part, new DiffuseMaterial(Brushes.Gray))
+            var m = new GeometryModel3D(peca, new DiffuseMaterial(Brushes.Gray))
             {
                 BackMaterial = new DiffuseMaterial(Brushes.DimGray) // lados de dentro (gola/madato) — sem furo
             };
             _modelos.Add(m);
-            luzes.Children.Add(m);
+            cena.Children.Add(m);
         }
 
         // Centraliza o modelo na origem e expõe graus de liberdade (arraste) + zoom (scroll).
@@ -114,9 +114,9 @@ public sealed class Visualizador3D : Border
         transformacoes.Children.Add(new RotateTransform3D(_giroX));
         // The transform sits on the group holding both lights and meshes, so the lights turn with
         // the model and each piece keeps the same shading as it rotates.
-        luzes.Transform = transformacoes;
+        cena.Transform = transformacoes;
 
-        _vista.Children.Add(new ModelVisual3D { Content = luzes });
+        _vista.Children.Add(new ModelVisual3D { Content = cena });
         // Needed once here because _distancia starts at zero and the camera has not been placed
         // yet.
         Reiniciar();
