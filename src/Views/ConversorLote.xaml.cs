@@ -205,14 +205,14 @@ public partial class ConversorLote : UserControl {
     Config.Salvar();
     // Only folder rows are rebuilt, since Adicionar reads their kits again under the new
     // preference; loose rows stay as they are.
-    var clubes = _linhas.Where(l => !l.Solto).ToList();
-    if (clubes.Count == 0) {
+    var linhasDePasta = _linhas.Where(l => !l.Solto).ToList();
+    if (linhasDePasta.Count == 0) {
       return;
     }
-    var pastas = clubes.Select(l => l.Pasta).ToList();
+    var pastas = linhasDePasta.Select(l => l.Pasta).ToList();
     // Captured by folder path before removal, because Adicionar creates new row objects.
-    var casados = clubes.ToDictionary(l => l.Pasta, l => (l.Clube, l.Nota, l.Marcado));
-    foreach (var l in clubes) {
+    var casados = linhasDePasta.ToDictionary(l => l.Pasta, l => (l.Clube, l.Nota, l.Marcado));
+    foreach (var l in linhasDePasta) {
       _linhas.Remove(l);
     }
     foreach (var pasta in pastas) {
@@ -411,15 +411,15 @@ public partial class ConversorLote : UserControl {
     // Joining a dummy child makes PaisDaPasta test the group folder itself first, then its
     // parents.
     var pais = PaisDaPasta(Path.Combine(pasta, "x"));
-    var historico = clube ?? Path.GetFileName(pasta);
-    var nome = historico;
+    var nomePasta = clube ?? Path.GetFileName(pasta);
+    var nome = nomePasta;
     // O nome mais citado pelos arquivos vence o da pasta quando casa melhor como clube.
-    var enumerado = kits.Select(k => KitPes.NomeSemCodigo(k.Arquivo)).Where(n => n.Length >= 3 && !Regex.IsMatch(n, @"^u\d+$", RegexOptions.IgnoreCase))
+    var nomeMaisCitado = kits.Select(k => KitPes.NomeSemCodigo(k.Arquivo)).Where(n => n.Length >= 3 && !Regex.IsMatch(n, @"^u\d+$", RegexOptions.IgnoreCase))
       .GroupBy(n => n, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault();
     // A folder name under 3 characters always yields to the most frequent file name; otherwise the
     // file name needs a strictly higher score, so a tie keeps the folder name.
-    if (enumerado != null && (historico.Length < 3 || NotaDoNome(pais, enumerado) > NotaDoNome(pais, historico))) {
-      nome = enumerado;
+    if (nomeMaisCitado != null && (nomePasta.Length < 3 || NotaDoNome(pais, nomeMaisCitado) > NotaDoNome(pais, nomePasta))) {
+      nome = nomeMaisCitado;
     }
     var usados = new HashSet<string>();
     foreach (var kit in kits) {
@@ -568,19 +568,19 @@ public partial class ConversorLote : UserControl {
 
   private void EscolherGolaKit_Click(object sender, RoutedEventArgs e) {
     // Tag is the collar entry of one kit in a folder row.
-    if (sender is not Button { Tag: GolaKit hibrida } || _convertendo) {
+    if (sender is not Button { Tag: GolaKit golaKit } || _convertendo) {
       return;
     }
-    var janela = new GolaWindow(Dono!, hibrida.Kit.Arquivo, hibrida.Kit.Gola);
+    var janela = new GolaWindow(Dono!, golaKit.Kit.Arquivo, golaKit.Kit.Gola);
     if (janela.ShowDialog() == true && janela.Escolhida is { } gola) {
-      hibrida.Definir(gola);
+      golaKit.Definir(gola);
       AtualizarResumo();
     }
   }
 
   /// <summary>Nome da pasta acima, que em geral é o país da divisão.</summary>
-  private string PaisDaPasta(string clube) {
-    var pasta = Path.GetDirectoryName(clube);
+  private string PaisDaPasta(string caminho) {
+    var pasta = Path.GetDirectoryName(caminho);
     // Checks the parent and two more ancestors. Example: for club folder D:\Portugal\Liga\Club the
     // candidates are Liga, Portugal and the drive root. If none is a known country, the result is
     // Liga, the parent.
@@ -590,7 +590,7 @@ public partial class ConversorLote : UserControl {
       }
     }
     // Sem país reconhecido, fica o nome da pasta que contém o clube.
-    return Path.GetFileName(Path.GetDirectoryName(clube)) ?? "";
+    return Path.GetFileName(Path.GetDirectoryName(caminho)) ?? "";
   }
 
   /// <summary>Pastas de clube a partir de `pasta`, descendo até a profundidade dada.</summary>
@@ -781,13 +781,13 @@ public partial class ConversorLote : UserControl {
     var origem = Kits.AbrirTextura(kit.Arquivo);
     var perfil = Perfis.Atual;
     if (perfil.DeFc26) {
-      var opcoesesport = new OpcoesConversao {
+      var opcoesFc26 = new OpcoesConversao {
         AssinaturaSite = op.AssinaturaSite,
         ImagemAssinatura = op.ImagemAssinatura,
         Tecido = op.Tecido,
         Fm27 = perfil.ParaFm27
       };
-      (perfil.ParaFm27 ? Fc26.ConverterFm27(origem, kit.Arquivo, opcoesesport, true) : perfil.Final(Fc26.Converter(origem, kit.Arquivo, opcoesesport, false, false, true).Kit))
+      (perfil.ParaFm27 ? Fc26.ConverterFm27(origem, kit.Arquivo, opcoesFc26, true) : perfil.Final(Fc26.Converter(origem, kit.Arquivo, opcoesFc26, false, false, true).Kit))
         .SalvarPng(destino);
       return;
     }
