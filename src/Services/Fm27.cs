@@ -487,7 +487,7 @@ public static partial class Fm27
                         double a = (1 - du) * deslocamentos[lado, iv, iu, k] + du * deslocamentos[lado, iv, iu + 1, k];
                         double b = (1 - du) * deslocamentos[lado, iv + 1, iu, k] + du * deslocamentos[lado, iv + 1, iu + 1, k];
                         // Offsets are relative to the identity in sixteenths: at x 100 with an
-                        // offset of 24, the valor is 1624, read back as 101.5; the clamp keeps it
+                        // offset of 24, the value is 1624, read back as 101.5; the clamp keeps it
                         // at most 1023 × 16.
                         double valor = 16.0 * (k == 0 ? x : y) + (1 - dv) * a + dv * b;
                         q[2 * i + k] = (ushort)System.Math.Round(System.Math.Clamp(valor, 0, 16368.0));
